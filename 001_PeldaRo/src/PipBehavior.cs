@@ -281,11 +281,11 @@ public sealed class PipBehavior {
         Site best = null; double weight = 0, bestDepth = 0;
         foreach (var candidate in sites) {
             double width = candidate.Right - candidate.Left;
-            if (scene == PipScene.Hill && !candidate.Hill || scene == PipScene.Warmth && candidate.Depth < 1 ||
+            if (scene == PipScene.Hill && !candidate.Hill || scene == PipScene.Broom && candidate.Depth < 1 ||
                 scene == PipScene.Boulder && (width < 220 || candidate.Left > 1 && candidate.Right < host.Width - 1) ||
                 scene == PipScene.Ice && candidate.IceCentres.Count == 0) continue;
-            if (scene == PipScene.Warmth) {
-                // Warmth prefers the deepest site. Ties within .001 are picked in proportion to
+            if (scene == PipScene.Broom) {
+                // Broom prefers the deepest site. Ties within .001 are picked in proportion to
                 // how many samples share that depth.
                 if (best == null || candidate.Depth > bestDepth + .001) { best = candidate; bestDepth = candidate.Depth; weight = candidate.PeakSamples; }
                 else if (Math.Abs(candidate.Depth - bestDepth) <= .001) {
@@ -306,7 +306,7 @@ public sealed class PipBehavior {
         Cancel(); allowed = true; Start(scene, candidate, true, null, null); Refresh(); return true;
     }
     public void TickPreview(double dt) { if (!preview) return; allowed = true; Advance(dt); }
-    public void Tick(double dt, bool owned, bool enabled, bool active, bool fullscreen, bool sleeping) {
+    public void Tick(double dt, bool owned, bool enabled, bool active, bool fullscreen, bool sleeping = false) {
         if (!Finite(dt) || dt <= 0) return;
         allowed = owned && enabled && active && !fullscreen && !sleeping;
         if (!allowed) {
@@ -376,7 +376,7 @@ public sealed class PipBehavior {
             // Swaps climb and foot so the downhill run always heads in the travel direction.
             if (Math.Sign(site.Foot - site.Peak) != travelDir) { double t = site.Foot; site.Foot = site.Climb; site.Climb = t; }
             target = Clamp(site.Climb, low, high);
-        } else if (scene == PipScene.Warmth) {
+        } else if (scene == PipScene.Broom) {
             if (site.Work - low < 45) direction = -1;
             else if (high - site.Work < 45) direction = 1;
             else {
@@ -620,7 +620,7 @@ public sealed class PipBehavior {
             ballSpin += (ballX - oldX) / BoulderRadius * 180 / Math.PI;
         }
         double ground = Slope(x);
-        if (frame.Scene == PipScene.Warmth) ground = Clamp(ground, -.075, .075);
+        if (frame.Scene == PipScene.Broom) ground = Clamp(ground, -.075, .075);
         tilt += (ground - tilt) * (1 - Math.Exp(-dt * 14));
         double target = 0;
         if (frame.Scene == PipScene.Ice) {
@@ -776,7 +776,7 @@ public sealed class PipBehavior {
         frame.PreviousDirection = oldFacing; frame.Phase = beat.Name; frame.Interactive = interactive && !fallQueued && pat != 3 && PatNow >= patReady;
         frame.Alpha = 1; frame.Clip=clip;frame.PreviousClip=oldClip;frame.ClipTime=clipTime;frame.PreviousTime=previousTime;frame.Blend=blend;
         int start = frame.Props.Count;
-        if (frame.Scene == PipScene.Warmth && beat.Name == "enter") Held("broom");
+        if (frame.Scene == PipScene.Broom && beat.Name == "enter") Held("broom");
         PipProp broom;
         if (beat.Name=="sweep"&&Finite(brushPivotY)){broom=Prop("broom",brushPivotX,brushPivotY,false);broom.Attach="brushTip";}
         for(int i=brushFlakes.Count-1;i>=0;i--){var f=brushFlakes[i];double a=time-f.Born;if(a>=f.Life)brushFlakes.RemoveAt(i);else{var p=Prop("powder",f.X+f.Vx*a,f.Y+f.Vy*a+BoulderRadius*a*a,false);p.Scale=f.Size;p.Alpha=.85*(1-Ease(a/f.Life));}}
