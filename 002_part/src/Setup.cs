@@ -272,7 +272,7 @@ internal static class Setup
         // The manifest must be a header line plus exactly one line per entry in Members, in the
         // same order. The text is split on LF only, so a CR left at a line end fails the length
         // check below.
-        if (lines.Length != Members.Length + 1 || !lines[0].StartsWith("PeldaRo/1 ", StringComparison.Ordinal) || !Version.TryParse(lines[0].Substring(12), out version))
+        if (lines.Length != Members.Length + 1 || !lines[0].StartsWith("PeldaRo/1 ", StringComparison.Ordinal) || !Version.TryParse(lines[0].Substring("PeldaRo/1 ".Length), out version))
             throw new InvalidDataException("Manifest");
         hashes = new string[Members.Length];
         for (int i = 0; i < Members.Length; i++)
