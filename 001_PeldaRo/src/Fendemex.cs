@@ -8,9 +8,28 @@ public double Payload; public double Life; public double LifeSpan; public double
 internal bool Retiring;
 public double Opacity = 1; internal double WeatherOpacity = 1;
 }
-class Bank {
+class Bank : IPipSurface {
 const double Cell = 7;
 public int X; public int Y; public int W;
+public double Left { get { return X; } }
+public double Right { get { return X + W; } }
+// Pip stands on the drawn snow top; a closed cell gives no footing.
+public bool Sample(double x, out double topY, out double depth) {
+depth = topY = 0;
+if (!Covers(x) || !Open[(int)((x - X) / Cell)]) return false;
+depth = DrawnDepth(x); topY = Y - depth;
+return true;
+}
+// Open cells within radius lose up to amount, less with distance from x; returns the snow taken.
+public double Sweep(double x, double radius, double amount) {
+double taken = 0;
+for (int c = Math.Max(0, (int)((x - radius - X) / Cell)); c < Snow.Length && X + c * Cell < x + radius; c++) {
+if (!Open[c]) continue;
+double take = Math.Min(Snow[c], amount * Math.Max(0, 1 - Math.Abs(X + (c + 0.5) * Cell - x) / radius));
+Snow[c] -= take; taken += take;
+}
+return taken;
+}
 public double[] Snow; public bool[] Open; public double[] Capacity;
 public int Seed; public bool Taskbar; public bool MaximizedRim; public bool Ceiling;
 public double LeftSpill; public double RightSpill; public double Corner; public double Drift; public double CrumbsLeft; public double CrumbsRight; public double BusyUntil;

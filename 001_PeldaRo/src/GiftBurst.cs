@@ -72,7 +72,7 @@ namespace PeldaRo
         readonly Stopwatch clock = new Stopwatch();
         bool running;
 
-        internal GiftBurst(double size, string captionText)
+        internal GiftBurst(double size, string captionText = null)
         {
             this.size = size;
             Width = Height = size;
