@@ -147,8 +147,9 @@ namespace PeldaRo {
             redrawShots();
             var status = new TextBlock {
                 Foreground = supportMuted, FontSize = 12.5, TextWrapping = TextWrapping.Wrap,
-                Margin = new Thickness(0, 8, 0, 0)
+                Margin = new Thickness(0, 8, 0, 0), Text = supportStatus ?? ""
             };
+            supportStatus = null;
             add.Click += delegate {
                 var refusal = PickShots();
                 // Files picked before a refusal are already in supportShots, so the chips are
@@ -191,7 +192,7 @@ namespace PeldaRo {
                     prefs.SupportAt = "";
                     prefs.SupportSeen = "";
                     prefs.SupportPresented = "";
-                    prefs.Save();
+                    prefs.Save(data);
                     // supportThread now holds the new reference, so this redraw opens that
                     // conversation instead of the form.
                     ShowSupport();
@@ -215,91 +216,8 @@ namespace PeldaRo {
             mine.Children.Add(new TextBlock {
                 Text = T("SupLoading"), Foreground = supportMuted, Margin = new Thickness(2, 0, 0, 12)
             });
-            LoadSupportThreads(mine, revision);
+            RenderSupport(mine, revision);
             AddSupportSite(body);
-        }
-
-        private async void LoadSupportThreads(StackPanel host, int revision) {
-            try {
-                var doc = await pipAccount.SupportThreads();
-                // The list is dropped if the page was redrawn, a thread was opened, the user left
-                // the Support section, or the app is closing. Only then is it safe to replace the
-                // loading text.
-                if (supportRevision != revision || supportThread != null
-                    || settingsSection != "Support" || host.Dispatcher.HasShutdownStarted) {
-                    return;
-                }
-                var threads = new List<Dictionary<string, object>>();
-                // Entries that are not JSON objects are skipped rather than failing the whole
-                // list.
-                foreach (var value in ObjectArray(doc, "threads")) {
-                    if (value is Dictionary<string, object>) {
-                        threads.Add((Dictionary<string, object>)value);
-                    }
-                }
-                host.Children.Clear();
-                if (threads.Count == 0) {
-                    host.Children.Add(new TextBlock {
-                        Text = T("SupEmpty"), Foreground = supportMuted,
-                        Margin = new Thickness(2, 0, 0, 12)
-                    });
-                    return;
-                }
-                // A thread opened already counts as read, also from the mail card.
-                if (supportUnread) {
-                    SetSupportUnread(false);
-                    prefs.SupportMail = "";
-                    prefs.SupportThread = "";
-                    prefs.SupportAt = "";
-                    prefs.SupportSeen = "";
-                    // Clearing these keeps a pending mail card from raising the mark again for a
-                    // thread the list just showed.
-                    prefs.SupportPresented = "";
-                    prefs.Save();
-                }
-                foreach (var thread in threads) {
-                    var row = new Border {
-                        Style = (Style)Panel.FindResource("SettingsListItem"),
-                        Margin = new Thickness(0, 0, 0, 8), Padding = new Thickness(14, 10, 14, 10),
-                        Cursor = System.Windows.Input.Cursors.Hand
-                    };
-                    var stack = new StackPanel();
-                    var head = new DockPanel();
-                    head.Children.Add(new TextBlock {
-                        Text = T("SupTopic_" + Text(thread, "topic") + ""),
-                        FontWeight = FontWeights.SemiBold,
-                        TextTrimming = TextTrimming.CharacterEllipsis
-                    });
-                    var status = Text(thread, "status");
-                    var badge = new Border {
-                        CornerRadius = new CornerRadius(8), Padding = new Thickness(8, 2, 8, 2),
-                        HorizontalAlignment = HorizontalAlignment.Right,
-                        Background = Frozen(status == "answered" ? Color.FromRgb(27, 61, 86) : Color.FromRgb(37, 48, 66)),
-                        Child = new TextBlock {
-                            Text = T("Support_" + status), Foreground = status == "answered" ? supportIce : supportMuted,
-                            FontSize = 12.5
-                        }
-                    };
-                    head.Children.Add(badge);
-                    stack.Children.Add(head);
-                    stack.Children.Add(new TextBlock {
-                        Text = SupportTime(Text(thread, "updated")), Foreground = supportMuted,
-                        FontSize = 12.5, Margin = new Thickness(0, 2, 0, 0)
-                    });
-                    row.Child = stack;
-                    var id = Text(thread, "id");
-                    // Setting supportThread before redrawing makes ShowSupport render this
-                    // conversation. The redraw also bumps the revision, so this list's pending
-                    // work is discarded.
-                    row.MouseLeftButtonUp += delegate { supportThread = id; ShowSupport(); };
-                    host.Children.Add(row);
-                }
-            } catch (Exception) {
-                // The form above still works without the list, so this stays quiet.
-                if (supportRevision == revision) {
-                    host.Children.Clear();
-                }
-            }
         }
 
         private void ShowSupportThread(StackPanel body, int revision, string thread) {
@@ -321,7 +239,7 @@ namespace PeldaRo {
             var stack = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
             panel.Children.Add(stack);
             stack.Children.Add(new TextBlock { Text = T("SupLoading"), Foreground = supportMuted });
-            LoadSupportMessages(stack, revision, thread);
+            RenderSupportThread(stack, revision, thread);
 
             panel.Children.Add(Label(T("SupAnswer")));
             var text = Area(T("SupAnswerHint"), 90);
@@ -358,91 +276,6 @@ namespace PeldaRo {
             };
             panel.Children.Add(send);
             panel.Children.Add(status);
-        }
-
-        // Both sides as bubbles in one conversation.
-        private async void LoadSupportMessages(StackPanel host, int revision, string thread) {
-            try {
-                var result = await pipAccount.SupportMessages(thread);
-                // This also checks the thread id, because the user may have gone back and opened a
-                // different thread while this one loaded.
-                if (supportRevision != revision || supportThread != thread
-                    || host.Dispatcher.HasShutdownStarted) {
-                    return;
-                }
-                var canRate = false;
-                // Any missing or wrongly typed "thread" entry throws here, and that counts as no
-                // rating note.
-                try {
-                    canRate = ((IDictionary<string, object>)(result["thread"])).ContainsKey("uninstall")
-                        || ((IDictionary<string, object>)(result["thread"]))["uninstall"] != null;
-                } catch (Exception) {
-                    canRate = false;
-                }
-                host.Children.Clear();
-                foreach (var value in ObjectArray(result, "messages")) {
-                    if (!(value is Dictionary<string, object>)) {
-                        continue;
-                    }
-                    var message = (Dictionary<string, object>)value;
-                    // Messages with role "user" sit on the right. Every other role sits on the
-                    // left.
-                    var mine = Text(message, "role") == "user";
-                    var block = new StackPanel {
-                        Margin = new Thickness(0, 0, 0, 10),
-                        HorizontalAlignment = mine ? HorizontalAlignment.Right : HorizontalAlignment.Left,
-                        MaxWidth = 600
-                    };
-                    var image = Text(message, "image");
-                    if (!string.IsNullOrEmpty(image)) {
-                        // The shot loader gets the same revision, so a download finishing after a
-                        // redraw does not touch the new page.
-                        block.Children.Add(SupportShot(image, revision));
-                    }
-                    block.Children.Add(new Border {
-                        CornerRadius = new CornerRadius(14),
-                        Padding = new Thickness(12, 8, 12, 8),
-                        Background = Frozen(mine ? Color.FromRgb(24, 60, 86) : Color.FromRgb(15, 26, 42)),
-                        Child = new TextBlock {
-                            Text = Text(message, "body"), TextWrapping = TextWrapping.Wrap
-                        }
-                    });
-                    block.Children.Add(new TextBlock {
-                        Text = SupportTime(Text(message, "at")), Foreground = supportMuted,
-                        FontSize = 12, Margin = new Thickness(2, 2, 2, 0),
-                        HorizontalAlignment = mine ? HorizontalAlignment.Right : HorizontalAlignment.Left
-                    });
-                    host.Children.Add(block);
-                }
-                // The note appears only when "uninstall" is an object with at least one entry in
-                // "remotes".
-                if (canRate && ((IDictionary<string, object>)(result["thread"]))["uninstall"] is Dictionary<string, object>) {
-                    var uninstall = (Dictionary<string, object>)((IDictionary<string, object>)(result["thread"]))["uninstall"];
-                    if (ObjectArray(uninstall, "remotes").Count > 0) {
-                        var shown = false;
-                        try {
-                            // The "shown" wording is used only when the first remote is itself an
-                            // object. Anything else gets the "later" wording.
-                            shown = ((IList<object>)(ObjectArray(uninstall, "remotes")))[0] as Dictionary<string, object> != null;
-                        } catch (Exception) {
-                            shown = false;
-                        }
-                        host.Children.Add(new TextBlock {
-                            Text = T(shown ? "SupRateShown" : "SupRateLater"), Foreground = supportMuted,
-                            FontSize = 12.5, Margin = new Thickness(2, 4, 2, 0),
-                            TextWrapping = TextWrapping.Wrap
-                        });
-                    }
-                }
-            } catch (Exception) {
-                if (supportRevision == revision) {
-                    host.Children.Clear();
-                    host.Children.Add(new TextBlock {
-                        Text = T("SupThreadFailed"), Foreground = supportMuted,
-                        Margin = new Thickness(2, 0, 0, 12)
-                    });
-                }
-            }
         }
 
         // The delivered shot behind one thumbnail; a miss stays a quiet box.
@@ -499,37 +332,6 @@ namespace PeldaRo {
                     mark.Text = "✕";
                 }
             }
-        }
-
-        // The delivered original, kept like a captured wallpaper: reused, and scrubbed
-        // only by uninstall or the delete-data wizard.
-        private async Task<string> SupportShotFile(string id) {
-            var dir = Path.Combine(prefs.RootPath, "support-shots");
-            Directory.CreateDirectory(dir);
-            var file = Path.Combine(dir, id + ".png");
-            // A file already in the folder is returned without a new download.
-            if (!File.Exists(file)) {
-                var cleanup = new TransferCleanup(file, 33554432, id);
-                // The cleanup is disposed only when the download or the save throws. Otherwise
-                // ownership is considered handed over.
-                var handed = false;
-                try {
-                    var bytes = await pipAccount.DownloadSupportShot(id, cleanup);
-                    // A null download is checked as an empty array. It is saved only when the
-                    // bytes match the PNG extension.
-                    if (ExtensionMatches(bytes == null ? new byte[0] : bytes, ".png")) {
-                        // Writing runs on the thread pool so the UI thread is not blocked by disk
-                        // I/O.
-                        await System.Threading.Tasks.Task.Run(delegate { cleanup.Save(bytes); });
-                    }
-                    handed = true;
-                } finally {
-                    if (!handed) {
-                        cleanup.Dispose();
-                    }
-                }
-            }
-            return file;
         }
 
         private static FrameworkElement Garland() {
@@ -750,19 +552,15 @@ namespace PeldaRo {
             }
             try {
                 var doc = await pipAccount.SupportThreads();
-                foreach (var value in ObjectArray(doc, "threads")) {
-                    if (!(value is Dictionary<string, object>)) {
-                        continue;
-                    }
-                    var thread = (Dictionary<string, object>)value;
-                    if (Text(thread, "id") != prefs.SupportThread) {
+                foreach (var thread in doc) {
+                    if (thread.id != prefs.SupportThread) {
                         continue;
                     }
                     // The mark is not set when the thread is still unanswered or its "updated"
                     // stamp equals the one already seen. This way the same answer raises it only
                     // once.
-                    if (Text(thread, "status") != "answered"
-                        || Text(thread, "updated") == prefs.SupportSeen) {
+                    if (thread.status != "answered"
+                        || thread.updated == prefs.SupportSeen) {
                         return;
                     }
                     SetSupportUnread(true);
@@ -771,8 +569,8 @@ namespace PeldaRo {
                     if (prefs.SupportMail.Length == 0) {
                         prefs.SupportMail = "supportanswer:" + prefs.SupportThread;
                         prefs.SupportAt = DateTime.UtcNow.ToString("o");
-                        prefs.SupportSeen = Text(thread, "updated");
-                        prefs.Save();
+                        prefs.SupportSeen = thread.updated;
+                        prefs.Save(data);
                     }
                     ShowSupportMail();
                     return;

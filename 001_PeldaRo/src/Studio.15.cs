@@ -132,7 +132,7 @@ namespace PeldaRo {
    Panel.Dispatcher.BeginInvoke(new Action(()=>{downloadPercent=p;UpdateLabels();}));
   }
   static LocalUpdate FindLocalUpdate() { return LocalUpdate.Find(LocalUpdate.Root, LocalUpdate.Installed); }
-  async void ShowDevicesAsync() {
+  async void RefreshDevices() {
    var owner=pipAccount;
    // Each call takes a new generation, so results from an earlier, slower call are dropped.
    var generation=++deviceGeneration;

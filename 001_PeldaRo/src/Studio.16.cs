@@ -65,7 +65,7 @@ namespace PeldaRo
                     bool detached = false;
                     try
                     {
-                        detached = await owner.QuickDetach(device.deviceId);
+                        detached = await owner.RevokeDeviceAsync(device.deviceId);
                     }
                     catch (Exception)
                     {
@@ -131,7 +131,7 @@ namespace PeldaRo
                 act.Content = axo.T("ProfileCodeChecking");
                 try
                 {
-                    await owner.ConfirmDetach(device.deviceId, challenge, code.Text);
+                    await owner.VerifySensitiveActionAsync(device.deviceId, challenge, code.Text);
                     if (closed || owner != axo.pipAccount)
                     {
                         return;
@@ -180,7 +180,7 @@ namespace PeldaRo
                 act.Content = axo.T("ProfileCodeSending");
                 try
                 {
-                    challenge = await owner.DetachCode(device.deviceId);
+                    challenge = await owner.RequestReauthCodeAsync(device.deviceId);
                     if (closed || owner != axo.pipAccount)
                     {
                         return;

@@ -16,7 +16,7 @@ using SysImage = System.Windows.Controls.Image;
 
 namespace PeldaRo {
 internal sealed partial class Studio : IDisposable {
-	private async void RefreshStorePlans() {
+	private async void LoadStorePlans() {
 		var account = pipAccount;
 		if (account == null) return;
 		storeLoading = true;

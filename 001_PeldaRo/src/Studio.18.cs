@@ -10,7 +10,7 @@ namespace PeldaRo
 {
     internal sealed partial class Studio : IDisposable
     {
-        private async void Deliver()
+        private async void TryMeasurement()
         {
             PipCloud account = pipAccount; LocalProfile profile = prefs.CurrentProfile();
             // Only one usage report runs at a time. It needs consent, the staging switch, and a
@@ -37,7 +37,7 @@ namespace PeldaRo
                 }
             }
         }
-        private async Task<string> OpenPayment(PipCloud account)
+        private async Task<string> ChoosePayMethod(PipCloud account)
         {
             bool crypto;
             try { crypto = await account.CryptoAvailable().ConfigureAwait(true); } catch (Exception) { crypto = false; }
@@ -83,10 +83,10 @@ namespace PeldaRo
         {
             try
             {
-                SupportThread[] threads = await pipAccount.SupportThreads(supportThread).ConfigureAwait(true);
+                SupportThread[] threads = await pipAccount.SupportThreads().ConfigureAwait(true);
                 // A newer support view has replaced this one, so the stale result is dropped.
                 if (revision != supportRevision) return;
-                host.Children.Clear(); RenderSupportThread(host, threads);
+                host.Children.Clear(); RenderSupportThread(host, revision, supportThread);
             }
             catch (Exception error)
             {
@@ -95,7 +95,7 @@ namespace PeldaRo
                 supportStatus = SupportError(error); ShowSupport();
             }
         }
-        private async void Claim(string utcDay, string visitId)
+        private async void ClaimPipGift(string utcDay, string visitId)
         {
             PipCloud account = pipAccount; bool claimed = false;
             // Any failure counts as not claimed, yet the gift is still resolved so the visit is
@@ -104,7 +104,7 @@ namespace PeldaRo
             catch (Exception) { }
             if (!disposed && ReferenceEquals(pipAccount, account)) ResolvePipGift(visitId, claimed);
         }
-        private async void Sync()
+        private async void SyncPipAccount()
         {
             PipCloud account = pipAccount;
             // pipSyncing and pipSigning keep a sync from overlapping a sign-in or another sync.
@@ -132,7 +132,7 @@ namespace PeldaRo
                 }
             }
         }
-        private async void SignIn(bool resend)
+        private async void PipLoginClick(bool resend = false)
         {
             PipCloud account = pipAccount;
             if (account == null) { Find<Button>("ProfileNav").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); return; }

@@ -72,7 +72,7 @@ namespace PeldaRo {
                     Background = t.unread ? supportMine : supportTheirs,
                     Cursor = System.Windows.Input.Cursors.Hand };
                 AutomationProperties.SetName(item, t.subject);
-                item.Click += delegate { ShowSupport(t.subject, t.id); };
+                item.Click += delegate { supportThread = t.id; ShowSupport(); };
                 host.Children.Add(item);
             }
         }
@@ -214,7 +214,7 @@ namespace PeldaRo {
 
         /// <summary>Starts the free trial for a signed-in account without a licence, then
         /// refreshes the lock notice and the account gate.</summary>
-        async void StartTrial() {
+        async void StartTrialClick() {
             var pip = pipAccount;
             // The trialStarting flag stops a second request while one is out.
             if (pip == null || trialStarting || !pip.Unlicensed) return;

@@ -20,7 +20,7 @@ namespace PeldaRo {
         /// Re-entry is refused while a check or install runs, and after disposal. The flag is set
         /// before the first await, so a second call in the same turn sees it.
         /// </summary>
-        private async void CheckForUpdates(bool atStartup)
+        private async Task RefreshUpdateOffer(bool atStartup)
         {
             if (checking || installing || disposed) return;
             checking = true;
@@ -40,7 +40,7 @@ namespace PeldaRo {
                 // this check.
                 if (disposed) return;
             }
-            try { offer = await Task.Run(() => LocalUpdate.Read()); checkFailed = false; }
+            try { offer = await Task.Run(() => FindLocalUpdate()); checkFailed = false; }
             catch { offer = null; checkFailed = true; }
             // A manual check shows its busy state for at least 900 ms so the label does not flash.
             // A startup check is not held back.
@@ -89,20 +89,20 @@ namespace PeldaRo {
                   Action releaseGate = delegate { released = true; gate.Close(); };
 
             var root = new Border { Margin = new Thickness(S(Shadow)) }; gate.Content = root;
-            dialog = new Border { CornerRadius = new CornerRadius(S(8)), Background = card, BorderBrush = Brushes.White, BorderThickness = new Thickness(1),
+            dialog = new Border { CornerRadius = new CornerRadius(S(8)), Background = onbPlate, BorderBrush = Brushes.White, BorderThickness = new Thickness(1),
                 Padding = new Thickness(S(24), S(22), S(24), S(20)) };
             dialog.Effect = new System.Windows.Media.Effects.DropShadowEffect { Color = Colors.Black, BlurRadius = S(24),
                 Direction = 270, ShadowDepth = S(Shadow * .45), Opacity = .26 };
             var layout = new Grid(); layout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var body = new TextBlock { Text = T("UpdateReady"), Foreground = txt, FontSize = S(16), LineStackingStrategy = LineStackingStrategy.BlockLineHeight, TextWrapping = TextWrapping.Wrap };
+            var body = new TextBlock { Text = T("UpdateReady"), Foreground = payInk, FontSize = S(16), LineStackingStrategy = LineStackingStrategy.BlockLineHeight, TextWrapping = TextWrapping.Wrap };
             var progress = new ProgressBar { Height = S(7), Margin = new Thickness(0, S(16), 0, 0), Minimum = 0, Maximum = 100,
                 Visibility = Visibility.Collapsed, Background = Brushes.White,
-                BorderBrush = new SolidColorBrush(Color.FromRgb(127, 184, 255)), BorderThickness = new Thickness(1), Foreground = accent };
+                BorderBrush = new SolidColorBrush(Color.FromRgb(127, 184, 255)), BorderThickness = new Thickness(1), Foreground = payBlue };
             var text = new StackPanel(); text.Children.Add(body); text.Children.Add(progress);
             var later = S(new Button { Content = T("QuitApp"), MinWidth = S(110), Height = S(38), Margin = new Thickness(0, 0, S(10), 0),
-                Background = Brushes.White, BorderBrush = line, Foreground = txt });
+                Background = Brushes.White, BorderBrush = onbLine, Foreground = payInk });
             var confirm = S(new Button { Content = T("UpdateNow"), MinWidth = S(132), Height = S(38), IsDefault = true,
-                Background = accent, BorderBrush = accent, Foreground = Brushes.White });
+                Background = payBlue, BorderBrush = payBlue, Foreground = Brushes.White });
             var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, S(26), 0, 0) };
             buttons.Children.Add(later); buttons.Children.Add(confirm); layout.Children.Add(text); Grid.SetRow(buttons, 1); layout.Children.Add(buttons);
             dialog.Height = S(228);

@@ -199,6 +199,12 @@ namespace PeldaRo
             }
         }
         public int PlowDesign = 1;
+        public int PipPlace;
+        /// <summary>
+        /// The watched support thread and its answer mail: key, arrival time, seen stamp and the
+        /// key last presented. Empty means none.
+        /// </summary>
+        public string SupportThread = "", SupportMail = "", SupportAt = "", SupportSeen = "", SupportPresented = "";
         public List<SavedSnowman> Snowmen = new List<SavedSnowman>();
 
         /// <summary>
