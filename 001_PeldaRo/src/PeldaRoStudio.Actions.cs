@@ -247,8 +247,8 @@ namespace PeldaRo {
         System.Windows.Automation.AutomationProperties.SetAutomationId(button, "Equip-" + product.sku);
         System.Windows.Automation.AutomationProperties.SetName(button, ProductName(product) + (active ? ". " + T("MarketWearing") : ""));
         button.Click += async (_, __) => await ChangeMarket(
-          active && !equippedNow && (category == "SNOWMAN" || category == "SNOWPLOW") ? "DELETE" : "POST",
-          category, active && !equippedNow ? "" : product.sku, false);
+          active && !equippedNow && (category == "SNOWMAN" || category == "SNOWPLOW") ? "DELETE" : "PUT",
+          product.slot, active && !equippedNow ? "" : product.sku, false);
         gallery.Children.Add(button);
       }
       // The cursor gallery is never empty because the standard-arrow tile is always added first.
@@ -267,27 +267,6 @@ namespace PeldaRo {
     }
     if (Find<System.Windows.Controls.ScrollViewer>("ProfilePage").IsVisible) RefreshDevices();
     ReloadMarket();
-  }
-  async void ReloadMarket() {
-    try { inventory = await Collection(); } catch (Exception error) { net.Report(error); inventory = null; }
-    // A failed apply must not resume when cosmetics accidentally reload.
-    if (inventory != null) ApplyPendingPointer();
-    RenderMarket();
-    if (inventory == null) {
-      // ReloadMarket is async void, so any exception escaping here would reach the dispatcher.
-      // Failures in this follow-up are swallowed.
-      try {
-        string account = pipConfig == null ? null : await AccountState();
-        if (checkoutBusy && marketGroup != null && marketSku != null && pipAccount != null &&
-            await pipAccount.VerifyPurchase(marketSku, account) &&
-            inventory != null && Catalog(marketGroup).Any(p => p.sku == marketSku)) {
-          marketFeedback = null; marketGroup = null; marketSku = null; RenderMarket();
-        }
-      } catch { }
-    }
-    if (Find<System.Windows.Controls.ScrollViewer>("ProfilePage").IsVisible) {
-      RenderProfile(); WinUi.BeginFocus(Find<UIElement>("ProfileMarket"));
-    }
   }
   /// <summary>
   /// The market stays usable during a plain reload (busy with no change in flight), as long as a
@@ -313,50 +292,6 @@ namespace PeldaRo {
     // The pointer stays pending while the feedback is CursorError, including feedback left from an
     // earlier attempt.
     marketPointerPending = marketFeedback == "CursorError";
-  }
-  async System.Threading.Tasks.Task ChangeMarket(string method, string slot, string sku, bool notify) {
-    // One change at a time; a second click while busy is ignored.
-    if (inventory == null || marketBusy) return;
-    // An empty sku always counts as a removal, whatever the method.
-    marketBusy = true; marketFeedback = null; changingSku = sku ?? ""; changingAction =
-      sku == "" ? "MarketRemoving" : method == "POST" ? "MarketEquipping" : "MarketRemoving";
-    RenderMarket(); bool restorePointer = false;
-    try {
-      bool collection = MarketBuyTarget(slot);
-      // A non-success response is turned into an exception carrying the numeric status, so it
-      // takes the same catch path as network errors.
-      using (var response = await Entitled(method, collection ? inventory.collection
-        : inventory.functionalBase + (method == "POST" ? "/" + slot + "/" + sku : "/" + slot),
-        pipAccount == null ? "" : pipAccount.Account,
-        method == "POST" ? @"{""reparentFromAccountGuid"":""""}" : "")) if (!response.IsSuccessStatusCode)
-          throw new HttpRequestException(((int)response.StatusCode).ToString());
-      inventory = await Collection(); restorePointer = PipOwned && prefs.PipEnabled; marketFeedback = null;
-      // First throws if the sku is missing from the reloaded catalogue. That lands in the catch,
-      // which reports it and reloads again.
-      if (sku != "" && notify) Native.Notify(T("MarketEquipped"), ProductName(Catalog(slot).First(p => p.sku == sku)));
-    } catch (Exception error) {
-      restorePointer = PipOwned && prefs.PipEnabled; marketFeedback = Long(marketFeedback);
-      // A successful reload here clears the feedback, so the error text remains only if the reload
-      // also fails.
-      net.Report(error); try { inventory = await Collection(); marketFeedback = null; } catch { inventory = null; }
-    }
-    // Keep this once: 423 can arrive from any mutated collection slot.
-    if (marketFeedback == "MarketLimitReached") marketFeedback = "MarketLockedDevice";
-    // Busy state is cleared before the pointer is restored, so the final render shows the settled
-    // state.
-    marketBusy = false; changingSku = null; changingAction = null;
-    // Restore live cursor; pin only a failed equip (stop pin on remove/switch).
-    if (restorePointer) {
-      MarketItem item = ActiveWinterItem("CURSOR");
-      // An empty cursor slot gives IndexOf(null), so nothing is applied.
-      int index = Array.IndexOf(pointerSkus, item == null ? null : item.sku);
-      if (index >= 0 && cursorIcons[index] != null && !ApplyCursorChoice(index)) {
-        marketFeedback = "CursorError";
-        // Successful wear is already active, so do not roll back a later failure.
-      }
-    } else if (method == "POST") marketPointerPending = true;
-    else ApplyPendingPointer();
-    RenderMarket();
   }
   /// <summary>
   /// The sheet must be exactly 256×128: four columns by two rows of 64 px frames. For example,
@@ -412,7 +347,7 @@ namespace PeldaRo {
   /// when the owner or the system pointer size changes. Returns false if a handle can't be made or
   /// applied.
   /// </summary>
-  bool SetPointerPose(int index, int frame) {
+  bool SetPointerPose(int index, int frame = -1) {
     int size = Native.PointerSize;
     if (poseOwner != index || poseSize != size) { StopPointerClip(); poseOwner = index; poseSize = size; }
     if (poseFrame == frame) return true;

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 namespace PeldaRo
 {
     internal sealed partial class PipCloud {
-        public async Task<MarketPrice> PlansMarketPriceAsync() {
+        public async Task<MarketPrice> ReadUpgradePrice() {
             await serial.WaitAsync();
             try {
                 await RefreshAccess();
@@ -24,7 +24,7 @@ namespace PeldaRo
                 return null;
             } finally { serial.Release(); }
         }
-        public async Task<StorePlan[]> PlansAsync() {
+        public async Task<StorePlan[]> ReadPlans() {
             // This public request sends no access token, so it skips RefreshAccess and the serial
             // lock.
             var storefront = await Send("public/storefront", null, false, null, null, null, CancellationToken.None);
@@ -34,7 +34,7 @@ namespace PeldaRo
             return raw.Where(p => p != null && (p.offerId == "plan.one" || p.offerId == "plan.three")).OrderBy(p => p.deviceLimit).ToArray();
         }
 
-        public async Task<Uri> CreateOrderAsync(string offerId, string key, string method) {
+        public async Task<Uri> OpenPlanOrder(string offerId, string key, string method) {
             // Bad offer ids are rejected before the lock is taken, so they never wait on serial.
             if (offerId != "plan.one" && offerId != "plan.three" && offerId != "plan.upgrade") throw new ArgumentException("Plan offer");
             await serial.WaitAsync();
@@ -48,7 +48,7 @@ namespace PeldaRo
         }
 
         // The keeper pack falls back to its rig archive when the clip cannot be read.
-        async Task<byte[]> ReadWinterFileAsync(string sku, bool offline) {
+        internal async Task<byte[]> ReadPrivateRig(string sku, bool offline) {
             await serial.WaitAsync();
             try {
                 if (!LeaseOwns(sku)) return null;
@@ -69,35 +69,35 @@ namespace PeldaRo
                     default:
                         return null;
                 }
-                var data = await ReadPrivateFile(sku, f, "application/zip", bytes, digest, offline);
+                var data = await GetARTAsync(sku, f, "application/zip", bytes, digest, offline);
                 // Only the keeper pack has a rig archive to fall back to, and only while the lease
                 // still owns it after the first read.
                 if (data == null && sku == "winter.snowman.winter-keeper" && LeaseOwns(sku))
-                    data = await ReadPrivateFile(sku, "rig.zip", "application/zip", 1177627, "f0525936af6dd622d1ddd4d902ee6c9ccaba3e78820c69db947e88c6ad920649", offline);
+                    data = await GetARTAsync(sku, "rig.zip", "application/zip", 1177627, "f0525936af6dd622d1ddd4d902ee6c9ccaba3e78820c69db947e88c6ad920649", offline);
                 // The lease is checked again after the awaited reads, so data read under a lease
                 // that lapsed meanwhile is never returned.
                 return LeaseOwns(sku) ? data : null;
             } finally { serial.Release(); }
         }
 
-        async Task<byte[][]> ReadStarFilesAsync(bool offline) {
+        internal async Task<byte[][]> ReadStarArt(bool offline) {
             await serial.WaitAsync();
             try {
                 if (!LeaseOwns(StarSku)) return null;
                 byte[][] files = new byte[2][];
                 for (int i = 0; i < 2; i++) {
-                    try { files[i] = await ReadPrivateFile(StarSku, i == 0 ? "pointer.png" : "click.png", "image/png", i == 0 ? 35216 : 13985, PipCloud.starDigests[i], offline); }
+                    try { files[i] = await GetARTAsync(StarSku, i == 0 ? "pointer.png" : "click.png", "image/png", i == 0 ? 35216 : 13985, PipCloud.starDigests[i], offline); }
                     catch (HttpRequestException) { } catch (TaskCanceledException) { } catch (IOException) { } catch (UnauthorizedAccessException) { }
                     // The pointer image is required and the click image is optional. Read failures
                     // are swallowed, so files[1] may come back null.
                     if (i == 0 && files[0] == null) return null;
                 }
-                // Ownership is checked again after the reads, as in ReadWinterFileAsync.
+                // Ownership is checked again after the reads, as in ReadPrivateRig.
                 return LeaseOwns(StarSku) ? files : null;
             } finally { serial.Release(); }
         }
 
-        public async Task<bool> PlansCryptoAvailableAsync() {
+        public async Task<bool> CryptoAvailable() {
             var storefront=await Send("public/storefront",null,false,null,null,null,CancellationToken.None);
             object paymentMethods;
             // Crypto counts as offered only when the value is a literal true.

@@ -44,8 +44,8 @@ namespace PeldaRo {
                 using (var key = DeviceKey(true)) {
                     // Activation runs only when no device id is stored; the offline proof is
                     // fetched on every session.
-                    if (String.IsNullOrEmpty(session.Device)) { session.Device = Field(await SignedRequest(key, "activate"), "deviceId"); Save(); }
-                    Dictionary<string, object> proof = await SignedRequest(key, "offline");
+                    if (String.IsNullOrEmpty(session.Device)) { session.Device = Field(await ProveDevice(key, "activate"), "deviceId"); Save(); }
+                    Dictionary<string, object> proof = await ProveDevice(key, "offline");
                     Validate(Field(proof, "licenseJws"), true); session.DeviceProblem = null; Save();
                 }
                 if (Owns) await LoadGifts(); else { ClearGift(); await LoadCards(); }
@@ -85,7 +85,7 @@ namespace PeldaRo {
 
         async Task ReplayGift() {
             if (session.ClaimId!=null) {
-                var p=await GiftProof();
+                var p=await Hardware();
                 var g = await Send("companions/pip/gifts/daily", new { gameDay = session.ClaimDay, giftId = session.ClaimId }, true, session.ClaimKey, p);
                 Dictionary<string, object> data = g;
                 // The receipt must echo the pending gift id and game day and carry claimedAt;

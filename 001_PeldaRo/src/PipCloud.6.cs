@@ -21,7 +21,7 @@ namespace PeldaRo {
     internal sealed partial class PipCloud {
         async Task Refresh() {
             await LoadCards();
-            Dictionary<string, object> s = await Send("companions/pip/gifts/policy", null, true, null, await GiftProof(), null,
+            Dictionary<string, object> s = await Send("companions/pip/gifts/policy", null, true, null, await Hardware(), null,
                 default(CancellationToken), null);
             long n = Timestamp(Field(s, "serverTime"));
             if (session.ClaimId != null) {
@@ -30,7 +30,7 @@ namespace PeldaRo {
                 if (Timestamp(session.ClaimDeadline) <= n) {
                     ClearPending();
                     Save();
-                } else await SendPending();
+                } else await ReplayGift();
             }
             string day = DateTimeOffset.FromUnixTimeSeconds(n).UtcDateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             string parcel = Field(s, "giftId");
@@ -65,13 +65,13 @@ namespace PeldaRo {
                 // A pending claim for another day blocks this one until it is sent or expires.
                 if (session.ClaimDay != utcDay) return false;
                 await RefreshAccess();
-                await SendPending();
+                await ReplayGift();
                 replayedDay = utcDay;
                 return true;
             } finally { serial.Release(); }
         }
         internal static async Task<Dictionary<string, object>> PostPublic(PipServiceConfig cfg, string route, object body,
-            CancellationToken cancel, string bearer) {
+            CancellationToken cancel, string bearer = null) {
             JavaScriptSerializer ser = new JavaScriptSerializer();
             using (HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri(cfg.apiBase), route))) {
                 req.Content = new StringContent(ser.Serialize(body), Encoding.UTF8, "application/json");

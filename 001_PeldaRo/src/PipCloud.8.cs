@@ -72,7 +72,7 @@ namespace PeldaRo
     }
    }
   }
-  async Task<HttpRequestMessage> WallpaperRequest(string hash){
+  internal async Task<HttpRequestMessage> WallpaperRequest(string hash){
    Dictionary<string, object> challenge=null;
    string signature=null;
    if(hash!=null){

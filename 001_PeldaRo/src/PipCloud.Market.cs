@@ -1,7 +1,7 @@
 using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Net.Http; using System.Security.Cryptography; using System.Threading; using System.Threading.Tasks;
 namespace PeldaRo {
     internal sealed partial class PipCloud {
-        public async Task<MarketSnapshot> Market(string method, string slot, string sku) {
+        public async Task<MarketSnapshot> RequestMarket(string method, string slot, string sku) {
             await serial.WaitAsync().ConfigureAwait(false);
             try {
                 await RefreshAccess().ConfigureAwait(false);
@@ -32,13 +32,13 @@ namespace PeldaRo {
                 if (forced && coll != null && coll.items != null && coll.legacyItems == null && cached != null && cached.collection != null && cached.collection.legacyItems != null) coll.legacyItems = cached.collection.legacyItems.Where(p => coll.items.Contains(p.sku)).ToArray();   if (ch.TryGetValue("legacyItems", out var leg) && leg != null) { var merged = items.Concat(json.ConvertToType<MarketItem[]>(leg)).GroupBy(p => p.sku).Select(g => g.First()).ToArray(); items = merged; }   if (coll == null || coll.items == null || coll.equipped == null || items == null) throw new InvalidDataException("Incomplete market response");
                 // A rights revision newer than the stored one renews the offline licence before
                 // the snapshot is saved.
-                if (ch.ContainsKey("rightsRevision") && Convert.ToInt64(ch["rightsRevision"]) > session.Revision) { using (var key = DeviceKey(false)) { var c = Field(await SignedRequest(key, "offline").ConfigureAwait(false), "licenseJws"); Validate(c, true); } }
+                if (ch.ContainsKey("rightsRevision") && Convert.ToInt64(ch["rightsRevision"]) > session.Revision) { using (var key = DeviceKey(false)) { var c = Field(await ProveDevice(key, "offline").ConfigureAwait(false), "licenseJws"); Validate(c, true); } }
                 var snap = new MarketSnapshot { catalog = items, collection = coll, progress = prog, companions = cat == null ? cached.companions : (cat.TryGetValue("companions", out var comp) ? json.ConvertToType<MarketItem[]>(comp) : new MarketItem[0]) };
                 session.Market = snap; session.MarketScope = WallpaperScope; Save();
                 return snap;
             } finally { serial.Release(); }
         }
-        public async Task<Uri> CheckoutLink(string key, MarketItem selected, string method) {
+        public async Task<Uri> OpenMarketOrder(MarketItem selected, string key, string method) {
             await serial.WaitAsync().ConfigureAwait(false);
             try {
                 if (!BaseLicenseCurrent || !SandboxCheckout) throw new UnauthorizedAccessException();
@@ -60,7 +60,7 @@ namespace PeldaRo {
             stop.ThrowIfCancellationRequested();
             await Send("me/telemetry", new { service = true, kind = kind, device = DeviceId, version = version, arch = "x64" }, true, null, null, null, stop, 204).ConfigureAwait(false);
         }
-        public async Task<bool> ReportDiagnostics(CancellationToken stop) {
+        public async Task<bool> ReportUsage(CancellationToken stop) {
             if (!MeasurementStaging(cfg)) return false;
             await serial.WaitAsync(stop).ConfigureAwait(false);
             try {

@@ -44,39 +44,6 @@ namespace PeldaRo
             finally { serial.Release(); }
         }
 
-        internal async Task VerifyCode(string code)
-        {
-            await serial.WaitAsync();
-            try
-            {
-                await RefreshAccessCore();
-                var key = Crypto.Create();
-                var parsed = await Send("phone/verify", new {
-                    phone = email,
-                    code,
-                    device = Machine(),
-                    name = Environment.MachineName,
-                    key = Crypto.Url64(Crypto.Raw(key)),
-                    attestationObject = key.HasProperty("DCompPlatformAttestationFormat") ? Crypto.Url64((byte[])key.GetProperty("DCompPlatformAttestationFormat")) : null,
-                    attestationNonce = key.HasProperty("AttestationChallenge") ? Crypto.Url64((byte[])key.GetProperty("AttestationChallenge")) : null
-                });
-                var auth = SessionFrom(parsed);
-                session = new PipSession {
-                    OutboxId = 1,
-                    GuestPrivateBlob = session == null ? null : session.GuestPrivateBlob,
-                    GuestPendingLink = session == null ? null : session.GuestPendingLink
-                };
-                AdoptSession(auth, Timestamp(Field(auth, "serverTime")),
-                             Timestamp(Field(auth, "expiresAt")));
-                key.Dispose();
-                Reconcile(auth);
-                await SendPending();
-                await LoadCards();
-                Save();
-            }
-            finally { serial.Release(); }
-        }
-
         private async Task<Dictionary<string, object>> SignedRequest(CngKey key, string purpose)
         {
             var time = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -86,7 +53,7 @@ namespace PeldaRo
             byte[] raw;
             using (var dsa = new ECDsaCng(key))
                 raw = dsa.SignData(message);
-            return await Send("request", new { time, signature = Crypto.Url64(raw) });
+            return await Send("request", new { time, signature = Url64(raw) });
         }
 
         internal async Task Sync()
@@ -157,47 +124,6 @@ namespace PeldaRo
                     { "signature", Convert.ToBase64String(hmac.ComputeHash(body)) }
                 };
             }
-        }
-
-        private async Task LoadCards()
-        {
-            try
-            {
-                var parsed = await Send("cards", null, true);
-                readySupplyId = PipSupply.ReadyError(parsed) == null
-                                    ? Json.Str(parsed, "readySupplyId") : null;
-                var array = Field(parsed, "cards") as object[];
-                if (array == null) return;
-                var members = new List<Card>();
-                var capsules = new List<PictureCapsule>();
-                foreach (var raw in array)
-                {
-                    var item = raw as IDictionary;
-                    var identifier = Field(item, "id");
-                    var path = Field(item, "path");
-                    if (ValidCard(identifier) && identifier == "pip-card-06")
-                    {
-                        identifier = "pip-card-07";
-                        path = identifier + ".jpg";
-                    }
-                    if (ValidCard(identifier) && path == identifier + ".jpg")
-                        members.Add(new Card(identifier, path));
-                    uint salt = unchecked((uint)(17 * 1000003 + day.GetHashCode()));
-                    if (PictureCapsule.Record(item, salt, link => Safe(link) != null, out var capsule))
-                        capsules.Add(capsule);
-                }
-                readyCards = ReadyCards.NotModified(
-                    Json.Str(parsed, "cardListHash"), members, day, DateTimeOffset.UtcNow);
-                readyCapsules = PictureCapsule.Collection(
-                    Json.Str(parsed, "pictureListHash"), capsules);
-                policyCases = Array.ConvertAll(
-                    Field(parsed, "policyCases") as object[] ?? new object[0],
-                    item => PolicyReferralCase.From(item as IDictionary));
-                policyDecision = PolicyDecisionReference.From(Field(parsed, "policyDecision"));
-                policySuspensions = PolicySuspensionState.From(Field(parsed, "impressionSuspensions"));
-                lastSuspensionError = PolicySuspensionState.ReadError(parsed);
-            }
-            catch (WebException) { }
         }
 
         private async Task SendPending()
@@ -297,29 +223,6 @@ namespace PeldaRo
         {
             return Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
-        private static async Task<Dictionary<string, object>> PostPublic(PipServiceConfig cfg, string route, object body,
-            CancellationToken cancel, string bearer = null)
-        {
-            var encoded = new JavaScriptSerializer().Serialize(body);
-            var raw = Encoding.UTF8.GetBytes(encoded);
-            var req = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(cfg.apiBase), route));
-            req.Method = "POST"; req.ContentLength = raw.Length;
-            req.ContentType = "application/json"; req.Timeout = 25000;
-            req.AutomaticDecompression = DecompressionMethods.None; req.AllowAutoRedirect = false;
-            if (!string.IsNullOrEmpty(bearer)) req.Headers["Authorization"] = "Bearer " + bearer;
-            using (cancel.Register(() => req.Abort()))
-            { using (var s = await req.GetRequestStreamAsync()) await s.WriteAsync(raw, 0, raw.Length); }
-            using (var response = (HttpWebResponse)await req.GetResponseAsync())
-            using (var stream = response.GetResponseStream())
-            {
-                var bytes = ReadBounded(stream, 16384);
-                if(response.StatusCode!=HttpStatusCode.OK)
-                    throw new InvalidDataException(Format(Encoding.UTF8.GetString(bytes)));
-                return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(
-                    Encoding.UTF8.GetString(bytes));
-            }
-
-    }
         internal static async Task<Dictionary<string, object>> GoogleSignIn(PipServiceConfig cfg, CancellationToken cancel)
         {
             return await Task.Run(async () =>
@@ -381,18 +284,6 @@ namespace PeldaRo
                 }
                 throw new InvalidOperationException("Wallpip sign-in is already waiting");
             });
-        }
-        private static async Task<string> WaitForCode(TcpListener listener, CancellationToken cancel)
-        {
-            var result = new TaskCompletionSource<string>();
-            var registration=cancel.Register(() => result.TrySetException(
-                new OperationCanceledException("Google sign-in was cancelled")));
-            listener.BeginAcceptTcpClient(ar =>
-            {
-                try { using(registration) Serve(listener.EndAcceptTcpClient(ar), result); }
-                catch (Exception error) { result.TrySetException(error); }
-            }, null);
-            return await result.Task;
         }
         private static void Serve(TcpClient client, TaskCompletionSource<string> result)
         {
@@ -632,17 +523,6 @@ namespace PeldaRo
                 session.TrialStatus = status; session.TrialEndsTicks = ends; Save();
             }
         }
-        internal async Task StartTrial()
-        {
-            await serial.WaitAsync();
-            try
-            {
-                await RefreshAccessCore();
-                await Send("trial/start", new { platformTrialId = MachineTrialId() });
-            }
-            finally { serial.Release(); }
-        }
-
         internal static string MachineTrialId()
         {
             string raw = null;
@@ -703,18 +583,6 @@ namespace PeldaRo
             get { return cfg.issuer + "|" + session.Account + "|" + session.Device; }
         }
 
-        internal async Task<HttpRequestMessage> WallpaperRequest(string hash)
-        {
-            if (string.IsNullOrEmpty(session.AccessToken) ||
-                DateTimeOffset.UtcNow.ToUnixTimeSeconds() >= session.AccessUntil)
-                await RefreshAccess();
-            if(string.IsNullOrEmpty(session.AccessToken)||DateTimeOffset.UtcNow.ToUnixTimeSeconds()
-               >= session.AccessUntil) throw new InvalidDataException("Session not acknowledged");
-            var request = new HttpRequestMessage(HttpMethod.Get,
-                new Uri(new Uri(cfg.apiBase), "wallpapers/" + hash));
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
-            return request;
-        }
         internal void RejectWallpaperAccess(int status)
         {
             if (status == 401) session.AccessUntil = 0;
@@ -722,16 +590,7 @@ namespace PeldaRo
         }
         internal async Task<byte[]> WallpaperCatalog()
         {
-            if (string.IsNullOrEmpty(session.AccessToken) || string.IsNullOrEmpty(session.Account) ||
-                string.IsNullOrEmpty(session.Device) || Environment.TickCount - lastCatalogTick >= 30000)
-            {
-                lastWallpaperCatalogError=null; var raw = await Send("wallpapers", null, true);
-                lastCatalogTick = Environment.TickCount; catalogReady = lastWallpaperCatalogError == null;
-                lastWallpaperReady = Safe.Summary(raw, CachedWallpapers());
-                var serialized = new JavaScriptSerializer().Serialize(raw);
-                return Encoding.UTF8.GetBytes(serialized);
-            }
-            return null;
+            return await Download();
         }
         private static string PairKey(KeyValuePair<string,string> pair) { return pair.Key; }
         private static string PairValue(KeyValuePair<string,string> pair) { return pair.Value; }

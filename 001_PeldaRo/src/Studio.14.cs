@@ -140,7 +140,7 @@ namespace PeldaRo {
      // leaves later results at their default, and the continuation still runs because ContinueWith
      // is unconditional.
      Task.Run(()=>{
-      for(int i=0;i<displays.Count;i++)results[i]=Wallpapers.Install(System.IO.Path.Combine(data,"wallpapers"),id,displays[i],WallpaperAuthorization());
+      for(int i=0;i<displays.Count;i++)results[i]=Wallpapers.Install(data,id,displays[i],WallpaperAuthorization());
      }).ContinueWith(task=>{
       bool installed=job.Account!=null&&ReferenceEquals(job.Account,pipAccount);
       // Abandon the result if the job was replaced, the page was rebuilt (revision), the gallery
@@ -158,7 +158,7 @@ namespace PeldaRo {
       }
       // Only a full install on every display sets prefs.Wallpaper; a partial one still reaches
       // WallDone without it.
-      if(results.All(v=>v==WallpaperOutcome.Installed)){prefs.Wallpaper=true;Save();}
+      if(results.All(v=>v==WallpaperOutcome.Installed)){prefs.Wallpaper=true;prefs.Save(data);}
       foreach(Button c in cards.Children)c.IsEnabled=cards.IsEnabled=targets.IsEnabled=true;current=Wallpapers.Selection(data,target);MarkWall(cards,id);retryButton.Visibility=Visibility.Collapsed;progress.Visibility=Visibility.Collapsed;
       wallTarget=target;activeWallpaperJob=null;
       status.Text=T("WallDone");

@@ -167,7 +167,7 @@ namespace PeldaRo {
   }
   static readonly string[] gateErrors={"CodeEmailLimit","ProfileCodeRejected","ProfileCodeNetwork","ProfileCodeRateLimited","ProfileCodeAcceptedSyncFailed","PipAccountError","EmailInvalid","MarketKeyUnavailable","GoogleSignInFailed"};
   sealed class WallpaperJob {
-   internal string Device;internal WallpaperChoice Choice;internal Action<Exception> Done;internal Action<int> Progress;internal PipCloud Account;
+   internal string Device;internal WallpaperChoice Choice;internal Action<Exception> Done;internal Action<int> Progress;internal PipCloud Account;internal Action Stop,Decline;
   }
   static readonly string measureLog=System.Environment.GetEnvironmentVariable("WALLPIP_QA_MEASURE");
   static readonly Brush buyAccent=Frozen(Color.FromRgb(41,105,212));

@@ -149,7 +149,7 @@ namespace PeldaRo
             try
             {
                 if (exchange) { await account.VerifyCode(value).ConfigureAwait(true); if (ReferenceEquals(account, pipAccount)) { claim = true; code.Clear(); ClearCodeCooldown(); pipMessage = "ProfileCodeSuccess"; TryMeasurement(); } }
-                else { await account.SendCode().ConfigureAwait(true); if (ReferenceEquals(account, pipAccount)) { code.Clear(); pipMessage = null; StartCodeCooldown(); } }
+                else { await account.RequestCode().ConfigureAwait(true); if (ReferenceEquals(account, pipAccount)) { code.Clear(); pipMessage = null; StartCodeCooldown(); } }
             }
             catch (Exception error)
             {

@@ -33,7 +33,7 @@ namespace PeldaRo
             var email = Find<TextBox>("GateEmail");
             var code = Find<TextBox>("GateCode");
             Find<Button>("SnowLockBuy").Click += (_, _) => SnowLockPrimary();
-            Find<Button>("SnowLockAlt").Click += (_, _) => BuyUpgrade();
+            Find<Button>("SnowLockAlt").Click += (_, _) => PricingBuy();
             Panel.Activated += (_, _) =>
             {
                 // While locked, each activation may resync the account, at most once every 30
@@ -42,7 +42,7 @@ namespace PeldaRo
                 nextLockSync = DateTime.UtcNow.AddSeconds(30);
                 SyncPipAccount();
             };
-            Find<Button>("GoogleSignIn").Click += (_, _) => GateGoogle();
+            Find<Button>("GoogleSignIn").Click += (_, _) => StartGoogleSignIn();
             email.TextChanged += (_, _) =>
             {
                 if (gateNotice == "EmailInvalid") gateNotice = null;

@@ -128,7 +128,7 @@ sealed partial class Studio : IDisposable {
     } catch { trialCursor = trialPrevious; prefs.CursorIndex = previous; }
     CursorLabels(); MarkSettings();
     // The purchase intent is cleared only after a trial pick.
-    await Persistence.PreferencesAsync(prefs); if (trialCursor) await Persistence.ClearPurchaseIntentAsync();
+    prefs.Save(data); if (trialCursor) pendingOffer = pendingOrderKey = null;
   }
 
   bool ApplyCursorChoice(int choice) {

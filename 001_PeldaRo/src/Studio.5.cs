@@ -131,7 +131,7 @@ namespace PeldaRo {
             // not react to a stale position.
             System.Windows.Point pointer = Find<Grid>("EventStage").IsMouseOver
                 ? Mouse.GetPosition(demoView) : new System.Windows.Point(-1000, -1000);
-            preview.Step(delta, pointer, false);
+            preview.Step(delta, pointer, false, prefs.Density);
             demoRoute.Advance(delta, demoWorlds);
             demoView.Present();
             // && binds tighter than ||. The preview stops after 12 s once no gift, visitor, plow

@@ -85,31 +85,10 @@ namespace PeldaRo {
     /// Fire-and-forget reload 250 ms later. The caller does not wait for it.
     /// </summary>
     private async void RetryMarketSoon() { await Task.Delay(250); ReloadMarket(); }
-    private async void BuyMarketItem(MarketItem item) {
-      // marketBusy blocks a second purchase while one is running. A null item fails CanBuy and
-      // PriceLoading before the null check is reached.
-      if (!(CanBuy(item) || PriceLoading(item)) || marketBusy || pipAccount == null || item == null) return; marketBusy = true;
-      marketFeedback = "MarketBuying"; RenderMarket();
-      try {
-        // The purchase reference is "winter-" plus the first 24 of the 32 hex digits of a new
-        // Guid, 31 characters in all.
-        string reference = "winter-" + Guid.NewGuid().ToString("N").Substring(0, 24);
-        var purchase = await pipAccount.PurchaseAsync(item, reference);
-        // Opening the item's group clears the selection and re-renders the grid.
-        if (purchase.HasEntitlement) {
-          OpenMarketGroup(item.category);
-          MarketFeedbackSpeak(); return;
-        }
-        if (purchase.Completed) marketFeedback = "MarketClaimPending";
-        else if (purchase.Cancelled) marketFeedback = "MarketBuyCancelled";
-        else { marketFeedback = "MarketBuyFailed"; RetryMarketSoon(); }
-        marketBusy = false; RenderMarket();
-      } catch { marketFeedback = "MarketBuyFailed"; RetryMarketSoon(); marketBusy = false; RenderMarket(); }
-    }
     private void InitMarketControls() {
-      Find<Button>("BuyMarket").Click += (_, _) => BuyMarketItem(SelectedProduct());
-      // With no inventory or no companion the argument is null, which BuyMarketItem ignores.
-      Find<Button>("PipOffer").Click += (_, _) => { BuyMarketItem(inventory?.companions?.FirstOrDefault(pip => pip.sku == "winter.companion.pip")); };
+      Find<Button>("BuyMarket").Click += (_, _) => MarketAction(SelectedProduct());
+      // With no inventory or no companion the argument is null, which MarketAction ignores.
+      Find<Button>("PipOffer").Click += (_, _) => { MarketAction(inventory?.companions?.FirstOrDefault(pip => pip.sku == "winter.companion.pip")); };
       Find<Button>("MarketNav").Click += (_, _) => ShowMarket();
       Find<Button>("ProfileOpenMarket").Click += (_, _) => EditWinterSet(null);
       // Remembers the open group, or "" on the category list, before switching to the profile page
@@ -123,45 +102,7 @@ namespace PeldaRo {
           else ReloadMarket();
         }
       };
-      Find<Button>("MarketEquip").Click += async (_, _) => {
-        var item = SelectedProduct();
-        // For the standard pointer card (no product selected), the flag is the new SystemCursor
-        // value: on when the standard pointer is not active now, off when it is. For a product, it
-        // is true when the product is the active item of its category, and for cursors only while
-        // SystemCursor is on.
-        bool remove = item == null ? !StandardPointerActive() : ActiveWinterItem(item.category)?.sku == item.sku
-          && (item.category != "CURSOR" || prefs.SystemCursor);
-        if (item == null) UseStandardPointer(remove);
-        else if (MarketUsable && pipAccount != null && item.sku == "winter.companion.pip") {
-          marketBusy = true;
-          marketFeedback = remove ? "MarketRemoving" : "MarketEquipping"; RenderMarket();
-          // An empty sku clears the companion selection on the account.
-          bool saved = await pipAccount.SelectPipAsync(remove ? "" : item.sku);
-          if (saved) {
-            pip = remove ? PipBehavior.None : PipBehavior.Snow;
-            // Removing the companion also resets its place to 0. Equipping keeps the stored place.
-            prefs.PipPlace = remove ? 0 : prefs.PipPlace;
-            MarkSettings();
-            SyncOverlayPanels();
-            marketFeedback = remove ? "MarketRemoved" : "MarketEquipped";
-          } else marketFeedback = "MarketRemoveFailed";
-          marketBusy = false;
-        }
-        else if (MarketUsable && item.category == "CURSOR") UseStandardPointer(remove);
-        else if (MarketUsable && pipAccount != null && item.category == "SNOWPLOW") {
-          marketBusy = true; marketFeedback = remove ? "MarketRemoving" : "MarketEquipping"; RenderMarket();
-          bool saved = await pipAccount.SelectPlowAsync(remove ? "" : item.sku);
-          if (saved) {
-            plow.Applied = "";
-            MarkSettings();
-            marketFeedback = remove ? "MarketRemoved" : "MarketEquipped";
-          } else marketFeedback = "MarketRemoveFailed";
-          marketBusy = false;
-        }
-        // Runs after every branch, including when none matched, so the button reflects the new
-        // state.
-        RenderMarket();
-      };
+      Find<Button>("MarketEquip").Click += (_, _) => MarketUse();
       Find<Button>("MarketTry").Click += (_, _) => {
         var item = SelectedProduct();
         if (item != null && !Concealed(item) && CanRenderProduct(item.sku)) TryProduct(item);

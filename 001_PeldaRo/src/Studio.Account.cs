@@ -269,26 +269,6 @@ namespace PeldaRo
         }
         static IEnumerable<string> PrivateLoadOrder()=>PrivateRigArt.Skus
             .OrderBy(s=>s.StartsWith("winter.plow.",StringComparison.Ordinal)?0:1);
-        async void PreloadPrivateRigs(PipCloud account,MarketSnapshot snapshot){
-            var result=await account.PrivateRigs(snapshot.Token,
-                new[]{"winter.plow.jr_sledge","winter.plow.jr_skis"},null,CancellationToken.None);
-            await UpdatePrivateRigs(account,snapshot,0).ConfigureAwait(false);
-        }
-        async Task UpdatePrivateRigs(PipCloud account,MarketSnapshot snapshot,int request){
-            // Each downloaded item is marshalled to the UI thread and dropped if this.request has
-            // moved on, so a slow older load cannot install art into a newer market session.
-            var art=await account.PrivateRigs(snapshot.Token,PrivateLoadOrder(),
-                path=>Panel.Dispatcher.BeginInvoke(new Action(()=>{ if(this.request==request) InstallPrivateRig(path.Sku,
-                    PrivateRigArt.FromDownloaded(path)); })),CancellationToken.None);
-            // An isolated private-art failure must leave public snow and all
-            // unrelated account widgets usable for the whole session.
-            if(!art.Ok){
-                Panel.Dispatcher.BeginInvoke(new Action(()=>RemovePrivateRigs(new string[0])));
-                return;
-            }
-            Panel.Dispatcher.BeginInvoke(new Action(()=>RemovePrivateRigs(
-                art.Current.Select(path=>path.Sku).ToArray())));
-        }
         void InitMeasurement(){
             var box=Find<CheckBox>("MeasurementConsent");
             RoutedEventHandler toggle=(sender,args)=>{
@@ -331,77 +311,6 @@ namespace PeldaRo
                 box.IsEnabled=profile!=null; } finally { refreshingMeasurement=false; }
             Find<TextBlock>("MeasurementHint").Text=T("MeasurementHint")+
                 (measurementResponse==null ? "" : " · "+measurementResponse);
-        }
-        async void TryMeasurement(){
-            var profile=prefs.CurrentProfile();
-            // Only a checked current profile can ever contact the endpoint.
-            if(!PipCloud.MeasurementStaging(pipConfig) || profile==null ||
-                !profile.MeasurementConsent || profile.Credential.Length<32) return;
-            var rack=Gpu.Current;
-            long rackId=rack==null ? 0 : rack.Id;
-            string rackSku=rack==null ? "" : rack.Sku;
-            string pcToken=profile.Credential;
-            Panel.Dispatcher.BeginInvoke(new Action(()=>{
-                // A Settings change during the async identity snapshot wins and
-                // supersedes any response for that previous visible choice.
-                var current=prefs.CurrentProfile(); measurementResponse=null; RefreshMeasurement();
-                // The snapshot taken before this dispatch must still match: the same profile
-                // object, the same credential, consent still on, the same rack, and a positive
-                // rack id. With no rack the id is 0, so nothing is sent.
-                if(current==null || !ReferenceEquals(profile,current) || current.Credential!=pcToken ||
-                    !current.MeasurementConsent || Gpu.Current!=rack || rackId<=0) return;
-                var cts=new CancellationTokenSource(); measurementRequest=cts;
-                var client=new HttpClient{ Timeout=TimeSpan.FromSeconds(15) };
-                var account=new PipCloud(pipConfig,client); var request=cts.Token;
-                // Art keys are sent only for a rack on the sledge. They are limited to migration
-                // keys that are not already locked and that appear in the kindergarten catalog;
-                // otherwise the list is empty.
-                string[] keys=Gpu.RackOnSledge && rack!=null && rack.Sku==MarketRig.SledgeSku ?
-                    global::PeldaRo.CatalogArt.MigrationKeys.Where(k=>!marketArt.ContainsKey("locked:"+k) &&
-                    catalog!=null && catalog.Kindergarten!=null &&
-                    catalog.Kindergarten.Any(o=>o!=null && o.ArtKey==k)).ToArray() : new string[0];
-                Func<Task> send=async()=>{
-                    // Re-check adjacent to network I/O in case the user opts out
-                    // while the asynchronous art resolution is still running.
-                    var st=prefs.CurrentProfile();
-                    if(st==null || !ReferenceEquals(profile,st) || st.Credential!=pcToken ||
-                        !st.MeasurementConsent || !ReferenceEquals(measurementRequest,cts))
-                        return;
-                    string json=MarketJson.Measurement(GpuRig.ClientSession,GpuRig.Sequence(),rackId,rackSku,keys,AppVersion);
-                    var result=await account.SendMeasurement(st.Credential,json,request).ConfigureAwait(false);
-                    if(request.IsCancellationRequested || !ReferenceEquals(measurementRequest,cts) || !result.Ok) return;
-                    var dance=MarketJson.DanceResult(result.Body);
-                    if(dance!=null) GpuRig.OnDanceResult(dance.Revision,dance.Status,dance.Sequence,dance.Reason);
-                    // A 409 that carries a challenge maps to null and shows nothing. A 401 is
-                    // mapped but never displayed, because of the check just below.
-                    string text=result.StatusCode==200 ?
-                        (MarketJson.DanceDuplicate(result.Body) ? T("MeasurementDuplicate") : T("MeasurementRecorded")) :
-                        result.StatusCode==409 ? (MarketJson.DanceChallenge(result.Body)==null ? T("MeasurementRejected") : null) :
-                        result.StatusCode==429 ? T("MeasurementLater") :
-                        result.StatusCode==401 ? T("MeasurementSignIn") :
-                        (result.StatusCode==503 && MarketJson.DanceUnavailable(result.Body)) ? T("MeasurementDanceOff") :
-                        (result.StatusCode==503 && MarketJson.MaintenanceWindow(result.Body)) ? T("MeasurementMaintenance") :
-                        result.StatusCode>=500 ? T("MeasurementLater") :
-                        result.StatusCode>0 ? T("MeasurementLater") :
-                        (result.Error==PipCloud.CloudOutcome.Timeout ? T("MeasurementLater") :
-                         T("MeasurementUnavailable"));
-                    if(text!=null && result.StatusCode!=401) Panel.Dispatcher.BeginInvoke(new Action(()=>{
-                        // Checked again on the UI thread, because a newer request or a changed
-                        // credential may have arrived while this response was in flight.
-                        if(!ReferenceEquals(measurementRequest,cts) || st.Credential!=pcToken) return;
-                        measurementResponse=text; RefreshMeasurement(); }));
-                };
-                if(keys.Length==0){ send(); return; }
-                var source=new TaskCompletionSource<bool>();
-                Action<CatalogArt.Art> done=ignoredArt=>source.TrySetResult(true);
-                // Cancellation completes the wait with false, which skips the send.
-                using (request.Register(()=>source.TrySetResult(false),false)) {
-                    global::PeldaRo.CatalogArt.Resolve(keys,done);
-                    global::PeldaRo.CatalogArt.Pending.Remove(done);
-                    if(!source.Task.Result) return;
-                }
-                send();
-            }));
         }
         /// <summary>
         /// True only when the profile check is on and the variable is exactly "1".

@@ -18,7 +18,7 @@ namespace PeldaRo {
         /// and put back if the request fails or the server does not confirm it. Only the newest
         /// call may apply results or clear the busy state.
         /// </summary>
-        private async Task SyncMarket(string method, string slot, string sku, bool notify) {
+        private async Task ChangeMarket(string method, string slot, string sku, bool notify) {
             if (marketClient == null || disposed)
                 return;
             string account = prefs.MarketAccount;

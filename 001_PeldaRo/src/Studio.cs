@@ -30,14 +30,14 @@ private double lastTick;
 private double nextScan;
 private bool rendering;
 private bool battery;
-private readonly FrameClock frameClock=new FrameClock();
+private readonly FrameClock frameClock;
 /// <summary>
 /// Yeti bounds in seconds, 420 to 1200, which is 7 to 20 minutes.
 /// </summary>
 internal const int YetiMinSeconds=420;
 internal const int YetiMaxSeconds=1200;
 private int deviceGeneration;
-private readonly MouseButtons buttons=new MouseButtons();
+private readonly MouseButtons buttons;
 private bool buttonHeld;
 private Overlay pressedOn;
 private Overlay pointerScreen;
@@ -138,7 +138,7 @@ if(upgrade) {
 alt.Content=T("SnowDeviceUpgrade")+(upgradePrice==null?"":" · "+(upgradePrice.amountMinor/100m).ToString("0.00")+" "+upgradePrice.currency);
 // The price loads on first render, and upgradeLoading stops a second request while one is in
 // flight.
-if(upgradePrice==null&&!upgradeLoading) LoadUpgradePrice();
+if(upgradePrice==null&&!upgradeLoading) ReadUpgradePriceLater();
 }
 status.Text=snowLockNotice==null?"":T(snowLockNotice);
 status.Visibility=snowLockNotice==null?Visibility.Collapsed:Visibility.Visible;
@@ -151,7 +151,7 @@ if(pipAccount.Unlicensed) {
 Find<Button>("ProfileNav").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
 return;
 }
-MoveSeatHere();
+ProfileDeviceGuard();
 }
 private readonly bool measuring;
 private int measuredFrames;
@@ -168,7 +168,6 @@ private double untilVisit;
 private List<Edge> previousWindows=new List<Edge>();
 private int scene;
 private bool disposed;
-private readonly string data;
 private EventWaitHandle cursorStop;
 private readonly EventWaitHandle showPanel;
 private readonly RegisteredWaitHandle showListener;
@@ -194,7 +193,7 @@ private TextBlock cursorReward;
 private bool trialCursor;
 private bool giftsVisible;
 private string giftPromptDay;
-private static ImageSource giftIcon=load("gift-icon.png");
+private static ImageSource giftIcon;
 private Action detailClosed;
 private IInputElement detailSource;
 private PhotoSnowLayer photoFlakes;
@@ -226,11 +225,11 @@ private string pendingOrderProfile;
 private string pendingOrderMethod;
 private bool checkoutBusy;
 private int marketRetries;
-private static BitmapSource systemArrow=LoadBitmap("stock-pointer.png");
-private BitmapSource[] mittenClick=LoadPointerFrames(false,"hand-arm","hand-peak","hand-soft");
-private BitmapSource[] starClick=LoadPointerFrames(true,"star-arm","star-tap","star-settle");
-private BitmapSource[] handClick=LoadPointerFrames(false,"pointer-hand-arm","pointer-hand-tap","pointer-hand-soft");
-private BitmapSource[] caneClick=LoadPointerFrames(false,"cane-arm","cane-tap","cane-settle");
+private static BitmapSource systemArrow;
+private BitmapSource[] mittenClick;
+private BitmapSource[] starClick;
+private BitmapSource[] handClick;
+private BitmapSource[] caneClick;
 private System.Windows.Threading.DispatcherTimer pointerClock;
 private Dictionary<int,Native.PointerHandle> pointerPoses;
 private int poseSize;

@@ -19,6 +19,7 @@ namespace PeldaRo
         public List<string> FunnelReported = new List<string>();
         public List<string> PaywallShown = new List<string>();
         public bool WallpaperWelcomeSeen;
+        public bool Wallpaper;
         public bool OnboardingSeen;
         public bool PipEnabled = true;
         public bool PipInteractive = true;

@@ -125,9 +125,9 @@ internal sealed class WallpaperDelivery
     /// </summary>
     private static readonly HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false, AutomaticDecompression = System.Net.DecompressionMethods.None });
 
-    internal WallpaperDelivery(string dir)
+    internal WallpaperDelivery(string dir, WallpaperAccess given = null)
     {
-        access = Authorize == null ? null : Authorize();
+        access = given ?? (Authorize == null ? null : Authorize());
         if (access == null)
             throw new UnauthorizedAccessException("Sign in to select a wallpaper.");
         access.Check();
@@ -594,11 +594,31 @@ internal static class Wallpapers
     }
 
     /// <summary>
+    /// Puts scene on one display with the given access. An access refusal counts as Expired once
+    /// CanUse no longer holds, transient failures as RetryNeeded.
+    /// </summary>
+    internal static WallpaperOutcome Install(string dir, string scene, WallpaperDisplay display, WallpaperAccess access)
+    {
+        string last = null;
+        IDesktopWallpaper api = Open();
+        try
+        {
+            ApplyToDisplays(api, dir, display.Id, new WallpaperChoice { Scene = scene }, new HashSet<string>(StringComparer.OrdinalIgnoreCase), ref last, access);
+            return WallpaperOutcome.Installed;
+        }
+        catch (UnauthorizedAccessException) { return access.CanUse() ? WallpaperOutcome.Unauthorized : WallpaperOutcome.Expired; }
+        catch (IOException) { return WallpaperOutcome.RetryNeeded; }
+        catch (InvalidDataException) { return WallpaperOutcome.Failed; }
+        catch (COMException) { return WallpaperOutcome.Failed; }
+        finally { Marshal.FinalReleaseComObject(api); }
+    }
+
+    /// <summary>
     /// A null choice restores stored choices; otherwise the user's request applies to device, or to
     /// every display. known is replaced by the displays seen now, minus new ones that failed.
     /// </summary>
     internal static void ApplyToDisplays(IDesktopWallpaper api, string dir, string device, WallpaperChoice choice,
-        HashSet<string> known, ref string lastScene)
+        HashSet<string> known, ref string lastScene, WallpaperAccess access = null)
     {
         if (choice != null) choice = new WallpaperChoice { Scene = choice.Normalized().Scene };
         var monitors = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -638,7 +658,7 @@ internal static class Wallpapers
                 if (target == null || Array.IndexOf(Ids, target.Scene) < 0) continue;
                 // Delivery, and with it sign-in, is created only when some display needs a scene,
                 // and at most once.
-                if (delivery == null) delivery = new WallpaperDelivery(dir);
+                if (delivery == null) delivery = new WallpaperDelivery(dir, access);
                 string werePath = delivery.Prepare(dir, target.Scene, display.Width, display.Height);
                 if (!String.Equals(previous, werePath, StringComparison.OrdinalIgnoreCase))
                     werePaths[id] = werePath;

@@ -47,6 +47,8 @@ namespace PeldaRo
         public string VisitDay, PreviousVisit;
         public string ClaimId, ClaimDay, ClaimKey;
         public string ClaimDeadline;
+        public int ClaimVisit;
+        public byte[] Secret;
         public bool DeviceDetached;
         public bool Unlicensed;
         public string TrialStatus;
