@@ -357,14 +357,14 @@ namespace PeldaRo
         internal async Task<SupportThread[]> SupportThreads()
         {
             var raw = (Dictionary<string, object>)await Send("support/my-threads", null, true);
-            return json.ConvertToType<SupportThread[]>(Field(raw, "threads"));
+            return json.ConvertToType<SupportThread[]>(raw["threads"]);
         }
 
         internal async Task<SupportMessage[]> SupportMessages(string thread)
         {
             var raw = (Dictionary<string, object>)await Send("support/my-thread-messages",
                 new { thread }, true);
-            return json.ConvertToType<SupportMessage[]>(Field(raw, "messages"));
+            return json.ConvertToType<SupportMessage[]>(raw["messages"]);
         }
 
         internal async Task<string> SupportUpload(byte[] image, string contentType)

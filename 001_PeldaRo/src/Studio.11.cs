@@ -599,8 +599,7 @@ namespace PeldaRo {
             };
         }
         private void SelectSystemSection(string section) {
-            // This is set before ShowSupport, because LoadSupportThreads drops its result unless
-            // the section is still "Support".
+            // This is set before ShowSupport, which draws the section it names.
             settingsSection = section;
             RefreshMeasurement();
             foreach (var item in systemSections) {
