@@ -4,9 +4,10 @@ using System.IO.Compression;
 using System.Reflection;
 using Xunit;
 
+[Collection("release")]
 public class SetupTests
 {
-    static readonly string Here = Path.GetDirectoryName(new Uri(typeof(SetupTests).Assembly.CodeBase).LocalPath);
+    internal static readonly string Here = Path.GetDirectoryName(new Uri(typeof(SetupTests).Assembly.CodeBase).LocalPath);
 
     static Version Verify(byte[] package)
     {
@@ -18,7 +19,7 @@ public class SetupTests
         }
     }
 
-    static byte[] Changed(Action<ZipArchive> change)
+    internal static byte[] Changed(Action<ZipArchive> change)
     {
         var copy = new MemoryStream();
         copy.Write(Release, 0, Release.Length);
@@ -26,9 +27,9 @@ public class SetupTests
         return copy.ToArray();
     }
 
-    static byte[] Release { get { return File.ReadAllBytes(Path.Combine(Here, "Wallpip-Windows-x64.zip")); } }
+    internal static byte[] Release { get { return File.ReadAllBytes(Path.Combine(Here, "Wallpip-Windows-x64.zip")); } }
 
-    static void Replace(ZipArchive zip, string name, Func<byte[], byte[]> edit)
+    internal static void Replace(ZipArchive zip, string name, Func<byte[], byte[]> edit)
     {
         var entry = zip.GetEntry(name);
         var bytes = new MemoryStream();
