@@ -215,23 +215,6 @@ namespace PeldaRo
             return cursor == IntPtr.Zero ? null : new PointerHandle(cursor);
         }
 
-        /// <summary>
-        /// A balloon from a tray icon that lives only as long as the balloon.
-        /// </summary>
-        internal static void Notify(string title, string text) {
-            var icon = new System.Windows.Forms.NotifyIcon {
-                Icon = Icon.ExtractAssociatedIcon(System.Reflection.Assembly.GetExecutingAssembly().Location), Text = "Wallpip", Visible = true };
-            EventHandler gone = delegate { icon.Dispose(); };
-            icon.BalloonTipClosed += gone; icon.BalloonTipClicked += gone;
-            icon.ShowBalloonTip(5000, title, text, System.Windows.Forms.ToolTipIcon.None);
-        }
-
-        internal static bool ForegroundOwnedByThisProcess() {
-            uint pid;
-            GetWindowThreadProcessId(GetForegroundWindow(), out pid);
-            return pid == GetCurrentProcessId();
-        }
-
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         struct MonitorInfoEx {
             public int Size; public WinRect Monitor, Work; public uint Flags;
@@ -276,7 +259,6 @@ namespace PeldaRo
         [DllImport("user32")] static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
         [DllImport("user32")] static extern bool GetWindowRect(IntPtr hWnd, out WinRect lpRect);
         [DllImport("user32")] static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);
-        [DllImport("user32")] static extern IntPtr GetForegroundWindow();
         [DllImport("user32")] static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
         [DllImport("user32", CharSet = CharSet.Unicode)] static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
         [DllImport("user32")] static extern int GetSystemMetrics(int nIndex);

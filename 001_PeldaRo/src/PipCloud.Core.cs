@@ -26,7 +26,6 @@ namespace PeldaRo
         static readonly byte[] SessionEntropy = Encoding.UTF8.GetBytes("wallpip-session");
 
         readonly PipServiceConfig cfg;
-        readonly HttpClient client;
         readonly Serial serial = new Serial();
         readonly string email, path;
         PipSession session;
@@ -62,16 +61,6 @@ namespace PeldaRo
             if (!string.IsNullOrEmpty(session.Token))
                 try { Validate(session.Token, false); }
                 catch (Exception) { rights = null; proofOfPossession = false; }
-        }
-
-        /// <summary>
-        /// An account with no stored session, for requests that carry their own credential.
-        /// </summary>
-        internal PipCloud(PipServiceConfig cfg, HttpClient client)
-        {
-            if (cfg == null || client == null) throw new ArgumentNullException(cfg == null ? "cfg" : "client");
-            this.cfg = cfg; this.client = client;
-            session = new PipSession();
         }
 
         internal bool SignedIn { get { return !string.IsNullOrEmpty(session.Refresh) && !string.IsNullOrEmpty(session.Account); } }
@@ -338,13 +327,12 @@ namespace PeldaRo
 
         sealed class PremiumGift
         {
-            internal string Day, Source;
-            internal long Acquired, Expires;
+            internal string Source;
 
             internal static void FromRecords(GiftRecord[] records, long acquired, long expires, long after, out PremiumGift gift)
             {
                 gift = records.Length == 0 || after >= expires ? null
-                    : new PremiumGift { Day = records[0].Day, Source = records[0].CardId, Acquired = acquired, Expires = expires };
+                    : new PremiumGift { Source = records[0].CardId };
             }
         }
 

@@ -38,10 +38,5 @@ namespace PeldaRo
             x = y = 0;
             return Art != null && PipDesktopArt.Grip(clip, clipTime, other, out x, out y);
         }
-        /// <summary>
-        /// Once a visit's gift is settled the art's cut strips are let go unless Pip is still on
-        /// stage; the next draw cuts them again.
-        /// </summary>
-        internal void FinishVisit(bool running) { if (!running) Art = null; }
     }
 }

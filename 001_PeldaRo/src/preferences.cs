@@ -200,7 +200,6 @@ namespace PeldaRo
             }
         }
         public int PlowDesign = 1;
-        public int PipPlace;
         /// <summary>
         /// The watched support thread and its answer mail: key, arrival time, seen stamp and the
         /// key last presented. Empty means none.
