@@ -255,12 +255,12 @@ namespace PeldaRo
         [DllImport("user32")] static extern bool IsWindowVisible(IntPtr hWnd);
         [DllImport("user32")] static extern bool IsIconic(IntPtr hWnd);
         [DllImport("user32")] static extern bool IsZoomed(IntPtr hWnd);
-        [DllImport("user32")] static extern int GetWindowLong(IntPtr hWnd, int nIndex);
-        [DllImport("user32")] static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
-        [DllImport("user32")] static extern bool GetWindowRect(IntPtr hWnd, out WinRect lpRect);
+        [DllImport("user32")] internal static extern int GetWindowLong(IntPtr hWnd, int nIndex);
+        [DllImport("user32")] internal static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
+        [DllImport("user32")] internal static extern bool GetWindowRect(IntPtr hWnd, out WinRect lpRect);
         [DllImport("user32")] static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);
         [DllImport("user32")] static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
-        [DllImport("user32", CharSet = CharSet.Unicode)] static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
+        [DllImport("user32", CharSet = CharSet.Unicode)] internal static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
         [DllImport("user32")] static extern int GetSystemMetrics(int nIndex);
         [DllImport("dwmapi")] static extern int DwmGetWindowAttribute(IntPtr hwnd, int dwAttribute, out WinRect pvAttribute, int cbAttribute);
         [DllImport("dwmapi")] static extern int DwmGetWindowAttribute(IntPtr hwnd, int dwAttribute, out int pvAttribute, int cbAttribute);

@@ -14,8 +14,6 @@ namespace PeldaRo
         const int ProcessQueryLimitedInformation = 0x1000;
         [DllImport("shell32")] static extern int SHQueryUserNotificationState(out int state);
         [DllImport("user32")] static extern IntPtr GetForegroundWindow();
-        [DllImport("user32")] static extern bool GetWindowRect(IntPtr h, out Native.WinRect r);
-        [DllImport("user32", CharSet = CharSet.Unicode)] static extern int GetClassName(IntPtr h, StringBuilder name, int max);
         [DllImport("kernel32")] static extern IntPtr OpenProcess(int access, bool inherit, int pid);
         [DllImport("kernel32", CharSet = CharSet.Unicode)] static extern bool QueryFullProcessImageName(IntPtr process, int flags, StringBuilder name, ref int size);
         [DllImport("kernel32")] static extern bool CloseHandle(IntPtr h);
@@ -32,9 +30,9 @@ namespace PeldaRo
             if (!fullscreen) return false;
             IntPtr window = GetForegroundWindow();
             Native.WinRect r;
-            if (window == IntPtr.Zero || !GetWindowRect(window, out r)) return false;
+            if (window == IntPtr.Zero || !Native.GetWindowRect(window, out r)) return false;
             var name = new StringBuilder(64);
-            GetClassName(window, name, name.Capacity);
+            Native.GetClassName(window, name, name.Capacity);
             if (name.ToString() == "Progman" || name.ToString() == "WorkerW") return false;
             return r.L <= display.Left && r.T <= display.Top && r.R >= display.Right && r.B >= display.Bottom;
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
@@ -34,8 +33,6 @@ namespace PeldaRo
         /// HWND_TOPMOST and HTTRANSPARENT are both -1; HTCLIENT is 1 and MA_NOACTIVATE is 3.
         /// </summary>
         static readonly IntPtr TopMost = new IntPtr(-1), HitTransparent = new IntPtr(-1), HitClient = new IntPtr(1), NoActivate = new IntPtr(3);
-        [DllImport("user32")] static extern int GetWindowLong(IntPtr h, int index);
-        [DllImport("user32")] static extern int SetWindowLong(IntPtr h, int index, int value);
         internal Action<double, double> Clicked;
         readonly PipArtView view = new PipArtView();
         Rectangle area;
@@ -56,7 +53,7 @@ namespace PeldaRo
                 hwnd = Native.PrepareOverlay(this, area);
                 // The layer must receive hits where Pip is drawn, so it is not click-through as a
                 // whole like the snow overlays.
-                SetWindowLong(hwnd, GwlExStyle, GetWindowLong(hwnd, GwlExStyle) & ~WsExTransparent);
+                Native.SetWindowLong(hwnd, GwlExStyle, Native.GetWindowLong(hwnd, GwlExStyle) & ~WsExTransparent);
                 HwndSource.FromHwnd(hwnd).AddHook(WindowHook);
             };
             Loaded += (sender, e) => Native.SetWindowPos(hwnd, TopMost, area.X, area.Y, area.Width, area.Height, SwpNoActivate);
