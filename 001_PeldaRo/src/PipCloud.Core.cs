@@ -48,7 +48,7 @@ namespace PeldaRo
             if (cfg == null) throw new ArgumentNullException("cfg");
             if (string.IsNullOrEmpty(profile) || profile.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
                 throw new ArgumentException("Profile");
-            this.cfg = cfg; this.email = email;
+            this.cfg = cfg; this.email = email; Profile = profile;
             string folder = Path.Combine(data, "accounts");
             Directory.CreateDirectory(folder);
             path = Path.Combine(folder, profile + ".bin");
@@ -193,7 +193,6 @@ namespace PeldaRo
         {
             await Session();
             if (!Owns) return;
-            await ReplayGift();
             await Refresh();
         }
 

@@ -429,7 +429,7 @@ namespace PeldaRo
             var e2e = Environment.GetEnvironmentVariable("WALLPIP_SUPPORT_E2E");
             if (!Uri.TryCreate(url, UriKind.Absolute, out image) || (
                 string.Equals(home.Scheme, "https", StringComparison.OrdinalIgnoreCase) &&
-                (image.Scheme != "https" || image.Port >= 0 ||
+                (image.Scheme != "https" || !image.IsDefaultPort ||
                  !string.Equals(image.Host, home.Host, StringComparison.OrdinalIgnoreCase) ||
                  !image.AbsolutePath.StartsWith("/menodine/", StringComparison.Ordinal)) &&
                 (!string.Equals(image.Scheme, "http", StringComparison.OrdinalIgnoreCase) ||

@@ -123,9 +123,9 @@ namespace PeldaRo {
 
         /// <summary>Downloads a screenshot attachment once and keeps it cached for a week.</summary>
         async Task<string> SupportShotFile(string id) {
-            // Parsing as a Guid throws on any other id, and the "N" form is 32 hex digits, so only
+            // The 32 hex digits after "pip-im-" parse as a Guid in the "N" form or throw, so only
             // a plain file name reaches the cache folder.
-            var key = Guid.Parse(id).ToString("N");
+            var key = Guid.ParseExact(id.Substring("pip-im-".Length), "N").ToString("N");
             Directory.CreateDirectory(supportShotFolder);
             // The week-old sweep runs once per instance, on the first lookup; files that are
             // locked or denied are left for a later sweep.
