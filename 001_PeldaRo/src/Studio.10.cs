@@ -197,6 +197,7 @@ namespace PeldaRo
             fullscreenSnow.Unchecked += writeFullscreenSnow;
             foreach (string id in new[] { "TestGift", "TestYeti", "TestPlow" })
                 this.Find<Button>(id).Click += (_, __) => PreviewEvent(id);
+            this.Find<Button>("TestPip").Click += (_, __) => OpenPipPreview();
             InitSystemSections();
             Panel.IsVisibleChanged += (_, __) => { if (!Panel.IsVisible) { ClosePipPlayer(); CloseDetail(); } };
             InitPipAccounts();

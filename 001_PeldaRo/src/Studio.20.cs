@@ -33,7 +33,7 @@ namespace PeldaRo {
                 try {
                     downloadPercent = -1;
                     await OnlineUpdate.Fetch(feed, LocalUpdate.Installed, LocalUpdate.Root,
-                        p => downloadPercent = p, CancellationToken.None);
+                        ReportDownloadPercent, CancellationToken.None);
                 } catch { offlinePolicy = true; }
                 downloadPercent = -1;
                 // Every await can resume after the window is disposed, so each one is followed by
@@ -116,6 +116,7 @@ namespace PeldaRo {
                 gate.Top = work.Top + (work.Height - gate.ActualHeight) / 2;
             };
             Action labelLater = delegate { later.Content = T(updateBroken ? "Later" : "QuitApp"); };
+            labelLater();
 
             // Before any failure, this button quits the app. After a failed install it only closes
             // the dialog and is relabelled "Later".
