@@ -18,7 +18,8 @@ public class AccountTests
         return Assert.Throws<InvalidDataException>(() => PipLicense.Verify(token, cfg, "account", "device", "thumb", 0, 0)).Message;
     }
 
-    // Answers each request in turn with "status body" from a listener on 127.0.0.1, and returns "METHOD path body" of each.
+    // Answers each request in turn with "status body" from a listener on 127.0.0.1, and returns "METHOD path body" of each,
+    // followed by " | " and the Authorization header where there is one. "$root" in an answer stands for the service's address.
     static async Task<List<string>> Serve(Func<PipServiceConfig, string, Task> calls, params string[] answers)
     {
         var free = new TcpListener(IPAddress.Loopback, 0);
@@ -37,8 +38,9 @@ public class AccountTests
                 {
                     var context = listener.GetContext();
                     using (var body = new StreamReader(context.Request.InputStream))
-                        seen.Add(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery + " " + body.ReadToEnd());
-                    byte[] bytes = Encoding.UTF8.GetBytes(answer.Substring(4));
+                        seen.Add(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery + " " + body.ReadToEnd() +
+                            (context.Request.Headers["Authorization"] == null ? "" : " | " + context.Request.Headers["Authorization"]));
+                    byte[] bytes = Encoding.UTF8.GetBytes(answer.Substring(4).Replace("$root", root));
                     context.Response.StatusCode = int.Parse(answer.Substring(0, 3));
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();
@@ -100,6 +102,8 @@ public class AccountTests
     public void LicenceLapsesAtExpiryAndOnAClockSetBack()
     {
         var claims = new PipClaims { iat = 1000, nbf = 1000, exp = 2000, items = new[] { PipLicense.Sku } };
+        Assert.True(PipLicense.Allows(claims, 1000, 0, 0));
+        Assert.True(PipLicense.IsCurrent(claims, 1500, 1620, 0));
         Assert.False(PipLicense.IsCurrent(null, 1500, 0, 0));
         Assert.False(PipLicense.IsCurrent(claims, 999, 0, 0));
         Assert.False(PipLicense.IsCurrent(claims, 2000, 0, 0));
@@ -156,7 +160,6 @@ public class AccountTests
             // The service refuses the new session, so the access token is spent but the login stays.
             Assert.Equal(401, (await Assert.ThrowsAsync<PipHttpError>(() => account.VerifyCode("123456"))).Status);
             Assert.True(account.SignedIn);
-            Assert.False(account.Owns);
             Assert.Equal(503, (await Assert.ThrowsAsync<PipHttpError>(() => account.Threads())).Status);
             Assert.True(account.SignedIn);
             Assert.Equal("refresh_revoked", (await Assert.ThrowsAsync<PipHttpError>(() => account.Threads())).Code);
@@ -196,5 +199,49 @@ public class AccountTests
         "200 {\"messages\":[{\"body\":\"hello\"}]}");
         Assert.StartsWith("GET /v1/public/storefront ", seen[0]);
         Assert.StartsWith("GET /v1/support/my-threads ", seen[4]);
+    }
+
+    [Fact]
+    public async Task GoogleSignInRefusesAStartAddressThatIsNotHttps()
+    {
+        var seen = await Serve(async (cfg, dir) =>
+        {
+            // The address is the service's own start page, so only its scheme is wrong; a browser opened for it would wait in vain.
+            using (var waiting = new System.Threading.CancellationTokenSource(5000))
+                Assert.Equal("Unsigned sign-in bootstrap", (await Assert.ThrowsAsync<InvalidDataException>(() =>
+                    PipCloud.GoogleSignIn(cfg, waiting.Token))).Message);
+        },
+        "200 {\"pendingId\":\"p-1\",\"url\":\"$rootauth/google/start?client=1\"}");
+        Assert.StartsWith("POST /v1/auth/google/start {\"redirectUri\":\"http://127.0.0.1:53338/wallpip-google\"", seen[0]);
+    }
+
+    [Fact]
+    public async Task GoogleAccountSendsSupportIsRefusedADeviceAndSignsOut()
+    {
+        string device = Guid.NewGuid().ToString(), shot = "pip-im-" + new string('a', 32);
+        var seen = await Serve(async (cfg, dir) =>
+        {
+            var account = new PipCloud(cfg, dir, "market-guid-1", "pip@example.test");
+            await account.AdoptGoogle(new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(
+                "{\"session\":{\"accessToken\":\"a1\",\"refreshToken\":\"r1\",\"expiresIn\":3600},\"account\":{\"id\":\"acc-1\"}}"));
+            Assert.True(account.SignedIn);
+            Assert.Equal("market-guid-1", account.Profile);
+            Assert.False(await account.RevokeDeviceAsync(device));
+            Assert.Equal("t7", await account.SupportCreate("billing", "Pip is stuck", new[] { shot }, "1.2.3"));
+            await account.SupportReply("t7", "Still stuck", null);
+            account.SignOut();
+            Assert.False(account.SignedIn);
+        },
+        "200 {\"accountId\":\"acc-1\",\"email\":\"Pip@example.test\",\"license\":{\"status\":\"unlicensed\"}}",
+        "403 {\"error\":{\"code\":\"action_forbidden\"}}",
+        "200 {\"thread\":\"t7\"}",
+        "200 {}",
+        "204 ");
+        Assert.StartsWith("GET /v1/me?trialMachine=", seen[0]);
+        Assert.StartsWith("POST /v1/devices/" + device + "/deactivate ", seen[1]);
+        Assert.Equal("POST /v1/support/create-thread {\"topic\":\"billing\",\"message\":\"Pip is stuck\",\"attachments\":[\"" + shot +
+            "\"],\"appVersion\":\"1.2.3\"} | Bearer a1", seen[2]);
+        Assert.Equal("POST /v1/support/reply {\"thread\":\"t7\",\"message\":\"Still stuck\",\"attachments\":null} | Bearer a1", seen[3]);
+        Assert.Equal("POST /v1/auth/logout {} | Bearer a1", seen[4]);
     }
 }

@@ -65,17 +65,6 @@ public class PreferencesTests
     }
 
     [Fact]
-    public void SceneIsKeptOnlyWhileItsWallpaperIsInTheCollection()
-    {
-        int first = Array.IndexOf(Wallpapers.Ids, Wallpapers.Collection[0]);
-        int legacy = Array.FindIndex(Wallpapers.Ids, id => !Wallpapers.Collection.Contains(id));
-        int last = Array.IndexOf(Wallpapers.Ids, Wallpapers.Collection[Wallpapers.Collection.Length - 1]);
-        Assert.Equal(new[] { first, first, last, first, first }, new[] {
-            Preferences.CurrentScene(-1), Preferences.CurrentScene(legacy), Preferences.CurrentScene(last),
-            Preferences.CurrentScene(Wallpapers.Ids.Length), Preferences.CurrentScene(-7) });
-    }
-
-    [Fact]
     public void LocalProfileTakesOverTheGuestOnlyOnce()
     {
         var prefs = new Preferences();

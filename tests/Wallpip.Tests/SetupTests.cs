@@ -40,6 +40,26 @@ public class SetupTests
     }
 
     [Fact]
+    public void UninstallLeavesTheSignOutMarkerWhereTheAppLooks()
+    {
+        string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PeldaRoStudio");
+        string accounts = Path.Combine(data, "accounts"), marker = Path.Combine(data, PeldaRo.Studio.UninstallSignOutMarker);
+        bool made = !Directory.Exists(accounts);
+        Directory.CreateDirectory(accounts);
+        try
+        {
+            MethodInfo mark = Assembly.LoadFrom(Path.Combine(Here, "Setup.exe")).GetType("Setup").GetMethod("MarkSignOut", BindingFlags.NonPublic | BindingFlags.Static);
+            mark.Invoke(null, null);
+            Assert.True(File.Exists(marker));
+        }
+        finally
+        {
+            File.Delete(marker);
+            if (made) Directory.Delete(accounts);
+        }
+    }
+
+    [Fact]
     public void InstallerAcceptsTheSignedReleaseWithTheAppsVersion()
     {
         Assert.Equal(typeof(PeldaRo.PipBehavior).Assembly.GetName().Version.ToString(3), Verify(Release).ToString());

@@ -13,6 +13,10 @@ using System.Web.Script.Serialization;
 using PeldaRo;
 using Xunit;
 
+// The release tests run alone, so no other test's work is on the thread pool when they wait for theirs.
+[CollectionDefinition("release", DisableParallelization = true)]
+public class ReleaseCollection { }
+
 [Collection("release")]
 public class UpdateTests : IDisposable
 {
@@ -22,6 +26,21 @@ public class UpdateTests : IDisposable
     public void Dispose() { Directory.Delete(dir, true); }
 
     static string Hex(byte[] bytes) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(); }
+
+    // Returns once the pool has taken every item queued before this call and no worker is busy.
+    static void WaitForQueuedWork()
+    {
+        var reached = new ManualResetEventSlim();
+        ThreadPool.QueueUserWorkItem(_ => reached.Set());
+        Assert.True(reached.Wait(5000));
+        for (int i = 0; i < 250; i++)
+        {
+            ThreadPool.GetAvailableThreads(out int free, out _);
+            ThreadPool.GetMaxThreads(out int max, out _);
+            if (free == max) return;
+            Thread.Sleep(20);
+        }
+    }
 
     [Fact]
     public void TheRestartCleansTheWorkFolderUnlessAFailedApplyKeptBackups()
@@ -46,7 +65,7 @@ public class UpdateTests : IDisposable
             string kept = stage();
             File.WriteAllText(Path.Combine(folder(kept), "old-1"), "backup");
             LocalUpdate.CleanAfterRestart(kept, true);
-            Thread.Sleep(200);
+            WaitForQueuedWork();
             Assert.True(File.Exists(Path.Combine(folder(kept), "old-1")));
             File.WriteAllText(package, "applied");
             LocalUpdate.CleanAfterRestart("../" + kept, false);
@@ -124,5 +143,26 @@ public class UpdateTests : IDisposable
             Assert.Empty(Directory.GetFileSystemEntries(dir));
             Assert.Equal(1, server.Asked.Count(p => p.EndsWith(".zip")));
         }
+    }
+
+    [Fact]
+    public void StartAtSignInWritesTheTrayCommandAndRemovesIt()
+    {
+        string command = "\"" + typeof(LocalUpdate).Assembly.Location + "\" --tray";
+        Func<object> stored = () =>
+        {
+            using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run"))
+                return key == null ? null : key.GetValue("PeldaRoStudio");
+        };
+        try
+        {
+            Assert.True(LoginStartup.SetEnabled(true));
+            Assert.True(LoginStartup.Enabled());
+            Assert.Equal(command, stored());
+            Assert.True(LoginStartup.SetEnabled(false));
+            Assert.False(LoginStartup.Enabled());
+            Assert.Null(stored());
+        }
+        finally { LoginStartup.SetEnabled(false); }
     }
 }

@@ -158,4 +158,50 @@ public class WinterTests
         Assert.False(WinterShelf.OnShelf(null) || WinterShelf.OnShelf("winter.cursor.snowball"));
         Assert.True(WinterShelf.Retired("winter.cursor.snowball") && !WinterShelf.Retired(WinterShelf.BaseCursor));
     }
+
+    [Fact]
+    public void PlowClearsTheFloorSnowItPassesAndDrivesOff()
+    {
+        var world = new Winter(new Rectangle(0, 0, 800, 600), 4);
+        Bank floor = world.GroundLane(0);
+        for (int c = 0; c < floor.Snow.Length; c++) floor.Snow[c] = 6;
+        var plow = new PlowRoute();
+        plow.Request(world);
+        var screens = new[] { world };
+        plow.Advance(1.0 / 30, screens);
+        Assert.True(world.Plowing);
+        for (int i = 0; i < 3000 && world.Plowing; i++) plow.Advance(1.0 / 30, screens);
+        Assert.False(world.Plowing);
+        Assert.True(floor.Snow.All(s => s < 6 * 0.08));
+    }
+
+    [Fact]
+    public void YetiPrankClimbsToTheButtonAndMinimizesTheWindowOnce()
+    {
+        var world = new Winter(new Rectangle(0, 0, 1200, 800), 9);
+        Edge target = Window(5, 300, 250, 500, 350);
+        world.SetEdges(new List<Edge> { target });
+        int minimized = 0;
+        Assert.True(world.StartPrank(target.Id, new System.Windows.Rect(300, 250, 500, 350), 685, 266, 46, 32, () => minimized++));
+        for (int i = 0; i < 30 * 120 && minimized == 0; i++) world.Step(1.0 / 30, Away, false, 1);
+        Run(world, 20);
+        Assert.Equal(1, minimized);
+        byte[] wav = YetiVoice.Wav(YetiVoice.Names.First());
+        Assert.Equal("RIFFWAVE", System.Text.Encoding.ASCII.GetString(wav, 0, 4) + System.Text.Encoding.ASCII.GetString(wav, 8, 4));
+        Assert.Equal(wav.Length - 8, BitConverter.ToInt32(wav, 4));
+    }
+
+    [Fact]
+    public void SnowmanHopsInFromACornerOnlyWhereToysFit()
+    {
+        Assert.False(new Winter(new Rectangle(0, 0, 180, 600), 2).LaunchSnowman());
+        Assert.False(new Winter(new Rectangle(0, 0, 800, 600), 2) { Toys = false }.LaunchSnowman());
+        var world = new Winter(new Rectangle(0, 0, 800, 600), 2);
+        Assert.True(world.LaunchSnowman(1));
+        Ball hopper = world.Balls.Single();
+        Assert.Equal(1, world.CornerSnowmen);
+        Assert.True(hopper.X < 0);
+        Run(world, 3);
+        Assert.True(hopper.X > 0);
+    }
 }
