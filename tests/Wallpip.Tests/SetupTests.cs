@@ -9,9 +9,14 @@ public class SetupTests
 {
     internal static readonly string Here = Path.GetDirectoryName(new Uri(typeof(SetupTests).Assembly.CodeBase).LocalPath);
 
+    static MethodInfo Setup(string name)
+    {
+        return Assembly.LoadFrom(Path.Combine(Here, "Setup.exe")).GetType("Setup").GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static);
+    }
+
     static Version Verify(byte[] package)
     {
-        MethodInfo verify = Assembly.LoadFrom(Path.Combine(Here, "Setup.exe")).GetType("Setup").GetMethod("Verify", BindingFlags.NonPublic | BindingFlags.Static);
+        MethodInfo verify = Setup("Verify");
         using (var zip = new ZipArchive(new MemoryStream(package), ZipArchiveMode.Read))
         {
             try { return (Version)verify.Invoke(null, new object[] { zip, null }); }
@@ -48,8 +53,7 @@ public class SetupTests
         Directory.CreateDirectory(accounts);
         try
         {
-            MethodInfo mark = Assembly.LoadFrom(Path.Combine(Here, "Setup.exe")).GetType("Setup").GetMethod("MarkSignOut", BindingFlags.NonPublic | BindingFlags.Static);
-            mark.Invoke(null, null);
+            Setup("MarkSignOut").Invoke(null, null);
             Assert.True(File.Exists(marker));
         }
         finally
