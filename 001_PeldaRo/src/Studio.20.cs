@@ -88,8 +88,8 @@ namespace PeldaRo {
             gate.Closed += delegate { if (updateGate == gate) updateGate = null; Panel.IsEnabled = true; };
                   Action releaseGate = delegate { released = true; gate.Close(); };
 
-            var root = new Border { Margin = new Thickness(S(Shadow)) }; gate.Content = root;
-            dialog = new Border { CornerRadius = new CornerRadius(S(8)), Background = onbPlate, BorderBrush = Brushes.White, BorderThickness = new Thickness(1),
+            var root = new Border(); gate.Content = root;
+            dialog = new Border { Margin = new Thickness(S(Shadow)), CornerRadius = new CornerRadius(S(8)), Background = onbPlate, BorderBrush = Brushes.White, BorderThickness = new Thickness(1),
                 Padding = new Thickness(S(24), S(22), S(24), S(20)) };
             dialog.Effect = new System.Windows.Media.Effects.DropShadowEffect { Color = Colors.Black, BlurRadius = S(24),
                 Direction = 270, ShadowDepth = S(Shadow * .45), Opacity = .26 };
