@@ -328,6 +328,7 @@ namespace PeldaRo {
                     // Another path may have installed this sku while it was being decoded.
                     if (privateRigs.ContainsKey(sku)) continue;
                     InstallPrivateRig(sku, art);
+                } catch (InvalidDataException) {
                 } catch (IOException) { } catch (HttpRequestException) {
                 } catch (TaskCanceledException) { }
             }
