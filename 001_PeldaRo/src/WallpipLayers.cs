@@ -196,7 +196,9 @@ sealed class FrameClock:IDisposable{
         clock=new Thread(Run){IsBackground=true,Name="Wallpip frame pacing"};
         clock.Start();
     }
-    internal void SetActive(bool value){active=value;wake.Set();}
+    internal void SetActive(bool value){active=value;Wake();}
+    // The pacing thread disposes the handle when it exits, so a late signal has nothing to wake.
+    void Wake(){try{wake.Set();}catch(ObjectDisposedException){}}
     void Run(){
         NativeThreadId=GetCurrentThreadId();
         Stopwatch sw=Stopwatch.StartNew();
@@ -220,7 +222,7 @@ sealed class FrameClock:IDisposable{
             }
         }finally{wake.Dispose();}
     }
-    public void Dispose(){closing=true;active=false;wake.Set();}
+    public void Dispose(){closing=true;active=false;Wake();}
 }
 // A little wire of coloured lamps. Every lamp hangs from its own pivot on the wire and twists free,
 // so they sway both with the breeze and independently. Lamps are dragged aside by the pointer as
