@@ -93,24 +93,24 @@ namespace PeldaRo {
             // The one-time code is 32 random bytes. The service sees only its SHA-256 challenge
             // until the exchange step.
             byte[] verifier = new byte[32]; using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(verifier);
-            string code = Url64(verifier), challenge;
-            using (SHA256 hash = SHA256.Create()) challenge = Url64(hash.ComputeHash(Encoding.ASCII.GetBytes(code)));
+            string verifierText = Url64(verifier), challenge;
+            using (SHA256 hash = SHA256.Create()) challenge = Url64(hash.ComputeHash(Encoding.ASCII.GetBytes(verifierText)));
             // Port 0 lets the OS choose a free loopback port for the redirect.
-            TcpListener lmao = new TcpListener(IPAddress.Loopback, 0);
-            lmao.Start();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
             try {
-                string next = "http://127.0.0.1:" + ((IPEndPoint)lmao.LocalEndpoint).Port + "/wallpip-google";
+                string next = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/wallpip-google";
                 Dictionary<string, object> start = await PostPublic(cfg, "auth/google/start", new {
                     challenge, next
                 }, cancel, null);
-                string wan = Field(start, "url");
+                string signInUrl = Field(start, "url");
                 // Only an https address is handed to the shell.
-                if (wan == null || !wan.StartsWith("https://", StringComparison.Ordinal)) throw new InvalidDataException("Sign-in address");
-                ProcessStartInfo shell = new ProcessStartInfo(wan); shell.UseShellExecute = true; Process.Start(shell);
-                string pooh = await WaitForCode(lmao, cancel);
-                return await PostPublic(cfg, "auth/google/exchange", new { code = pooh, verifier = code }, cancel, null);
+                if (signInUrl == null || !signInUrl.StartsWith("https://", StringComparison.Ordinal)) throw new InvalidDataException("Sign-in address");
+                ProcessStartInfo shell = new ProcessStartInfo(signInUrl); shell.UseShellExecute = true; Process.Start(shell);
+                string authCode = await WaitForCode(listener, cancel);
+                return await PostPublic(cfg, "auth/google/exchange", new { code = authCode, verifier = verifierText }, cancel, null);
             } finally {
-                lmao.Stop();
+                listener.Stop();
             }
         }
         static async Task<string> WaitForCode(TcpListener listener, CancellationToken cancel) {
