@@ -21,29 +21,29 @@ namespace PeldaRo
 {
     internal sealed partial class Studio : IDisposable
     {
-        private sealed partial class db
+        private sealed partial class DetachDeviceDialog
         {
             public void Finish()
             {
-                axo.CloseDetail();
+                studio.CloseDetail();
                 // With a current base license only the device list changes; otherwise the market
                 // and controls are rebuilt too.
                 if (owner.BaseLicenseCurrent)
                 {
-                    axo.RefreshDevices();
+                    studio.RefreshDevices();
                 }
                 else
                 {
-                    axo.RefreshPipControls(false);
-                    axo.ReloadMarket();
-                    axo.RefreshDevices();
+                    studio.RefreshPipControls(false);
+                    studio.ReloadMarket();
+                    studio.RefreshDevices();
                 }
 
                 // Releasing another device while this one has a device problem triggers an account
                 // sync.
                 if (device.deviceId != owner.DeviceId && owner.DeviceProblem != null)
                 {
-                    axo.SyncPipAccount();
+                    studio.SyncPipAccount();
                 }
             }
 
@@ -51,7 +51,7 @@ namespace PeldaRo
             {
                 // Ignores clicks after close, during a request, or once the signed-in account is
                 // no longer the one this dialog was opened for.
-                if (closed || busy || owner != axo.pipAccount)
+                if (closed || busy || owner != studio.pipAccount)
                 {
                     return;
                 }
@@ -61,7 +61,7 @@ namespace PeldaRo
                     busy = true;
                     refresh();
                     status.Visibility = Visibility.Collapsed;
-                    act.Content = axo.T("ProfileCodeChecking");
+                    act.Content = studio.T("ProfileCodeChecking");
                     bool detached = false;
                     try
                     {
@@ -71,7 +71,7 @@ namespace PeldaRo
                     {
                         if (!closed)
                         {
-                            fail(axo.T("PipAccountError"));
+                            fail(studio.T("PipAccountError"));
                         }
                     }
                     finally
@@ -79,7 +79,7 @@ namespace PeldaRo
                         busy = false;
                         if (!closed)
                         {
-                            act.Content = axo.T("DetachDevice");
+                            act.Content = studio.T("DetachDevice");
                         }
 
                         refresh();
@@ -87,7 +87,7 @@ namespace PeldaRo
 
                     // The dialog may have closed or the account changed while QuickDetach was
                     // awaited, and then the result is dropped.
-                    if (closed || owner != axo.pipAccount)
+                    if (closed || owner != studio.pipAccount)
                     {
                         return;
                     }
@@ -107,7 +107,7 @@ namespace PeldaRo
                     }
 
                     quick = false;
-                    text.Text = axo.T("DeviceConfirm");
+                    text.Text = studio.T("DeviceConfirm");
                     await send();
                     return;
                 }
@@ -122,17 +122,17 @@ namespace PeldaRo
                 // char.IsDigit, which also accepts other Unicode digits.
                 if (code.Text.Length != 6 || !code.Text.All(IsDigit))
                 {
-                    fail(axo.T("PipCodePrompt"));
+                    fail(studio.T("PipCodePrompt"));
                     return;
                 }
 
                 busy = true;
                 refresh();
-                act.Content = axo.T("ProfileCodeChecking");
+                act.Content = studio.T("ProfileCodeChecking");
                 try
                 {
                     await owner.VerifySensitiveActionAsync(device.deviceId, challenge, code.Text);
-                    if (closed || owner != axo.pipAccount)
+                    if (closed || owner != studio.pipAccount)
                     {
                         return;
                     }
@@ -146,7 +146,7 @@ namespace PeldaRo
                     {
                         // Status 429 shows the rate-limit text with the wait in minutes; every
                         // other failure reads as a rejected code.
-                        fail((error != null && error.Status == 429) ? string.Format(axo.T("CodeEmailLimit"), Studio.WaitMinutes(error)) : axo.T("ProfileCodeRejected"));
+                        fail((error != null && error.Status == 429) ? string.Format(studio.T("CodeEmailLimit"), Studio.WaitMinutes(error)) : studio.T("ProfileCodeRejected"));
                     }
                 }
                 finally
@@ -154,7 +154,7 @@ namespace PeldaRo
                     busy = false;
                     if (!closed)
                     {
-                        act.Content = axo.T("DetachDevice");
+                        act.Content = studio.T("DetachDevice");
                     }
 
                     refresh();
@@ -177,25 +177,25 @@ namespace PeldaRo
                 busy = true;
                 refresh();
                 status.Visibility = Visibility.Collapsed;
-                act.Content = axo.T("ProfileCodeSending");
+                act.Content = studio.T("ProfileCodeSending");
                 try
                 {
                     challenge = await owner.RequestReauthCodeAsync(device.deviceId);
-                    if (closed || owner != axo.pipAccount)
+                    if (closed || owner != studio.pipAccount)
                     {
                         return;
                     }
 
-                    LocalProfile activeProfile = axo.prefs.CurrentProfile();
-                    text.Text = ((activeProfile == null) ? axo.T("PipCodePrompt") : string.Format(axo.T("GateCodeText"), activeProfile.Email));
+                    LocalProfile activeProfile = studio.prefs.CurrentProfile();
+                    text.Text = ((activeProfile == null) ? studio.T("PipCodePrompt") : string.Format(studio.T("GateCodeText"), activeProfile.Email));
                     code.Visibility = (marks.Visibility = (resend.Visibility = Visibility.Visible));
                     code.Text = "";
                     code.Focus();
-                    act.Content = axo.T("DetachDevice");
+                    act.Content = studio.T("DetachDevice");
                     // Resend starts disabled with a 60 second countdown shown on the button.
                     wait = 60;
                     resend.IsEnabled = false;
-                    resend.Content = string.Format(axo.T("ProfileResendCountdown"), wait);
+                    resend.Content = string.Format(studio.T("ProfileResendCountdown"), wait);
                     pause.Start();
                 }
                 catch (Exception exc)
@@ -203,18 +203,18 @@ namespace PeldaRo
                     PipHttpError error = exc as PipHttpError;
                     if (!closed)
                     {
-                        fail((error != null && error.Status == 429) ? string.Format(axo.T("CodeEmailLimit"), Studio.WaitMinutes(error)) : axo.T("PipLoginError"));
+                        fail((error != null && error.Status == 429) ? string.Format(studio.T("CodeEmailLimit"), Studio.WaitMinutes(error)) : studio.T("PipLoginError"));
                     }
 
                     // A null challenge means no code was ever sent, so the button offers sending
                     // again; otherwise the earlier challenge is kept and can still be confirmed.
                     if (challenge == null)
                     {
-                        act.Content = axo.T("DeviceSend");
+                        act.Content = studio.T("DeviceSend");
                     }
                     else
                     {
-                        act.Content = axo.T("DetachDevice");
+                        act.Content = studio.T("DetachDevice");
                     }
                 }
                 finally
@@ -226,7 +226,7 @@ namespace PeldaRo
 
             private async void ConfirmDetachNow()
             {
-                if (closed || busy || axo.pipAccount != owner)
+                if (closed || busy || studio.pipAccount != owner)
                 {
                     return;
                 }

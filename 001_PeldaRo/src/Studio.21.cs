@@ -7,9 +7,9 @@ namespace PeldaRo {
         /// A local market reply, and the filter that keeps earlier legacy items only for skus the
         /// reply still owns.
         /// </summary>
-        private sealed class fm {
+        private sealed class MarketReply {
             public MarketSnapshot snapshot;
-            public bool bgy(MarketItem item) { return snapshot.collection.items.Contains(item.sku); }
+            public bool StillOwned(MarketItem item) { return snapshot.collection.items.Contains(item.sku); }
         }
     }
 }

@@ -74,14 +74,14 @@ namespace PeldaRo {
         }
 
         private void ShowDetach(PipCloud owner, AccountDevice device) {
-            var dialog = new db(this, owner, device);
+            var dialog = new DetachDeviceDialog(this, owner, device);
             ShowDetail(T("DetachDevice"), dialog.View, dialog.MarkClosed);
         }
 
         /// <summary>Releases one device of the account: a direct release first, and the e-mailed
         /// code when the service asks for it.</summary>
-        private sealed partial class db {
-            private readonly Studio axo;
+        private sealed partial class DetachDeviceDialog {
+            private readonly Studio studio;
             private readonly PipCloud owner;
             private readonly AccountDevice device;
             private bool closed, busy, quick = true;
@@ -97,17 +97,17 @@ namespace PeldaRo {
             private readonly Func<Task> send;
             internal readonly StackPanel View = new StackPanel { MaxWidth = 460, HorizontalAlignment = HorizontalAlignment.Left };
 
-            internal db(Studio axo, PipCloud owner, AccountDevice device) {
-                this.axo = axo;
+            internal DetachDeviceDialog(Studio studio, PipCloud owner, AccountDevice device) {
+                this.studio = studio;
                 this.owner = owner;
                 this.device = device;
                 text = new TextBlock { Text = device.label + " · " + device.platform, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) };
-                code = new TextBox { Style = (Style)axo.Panel.FindResource("GateField"), Height = 42, MaxLength = 6, Visibility = Visibility.Collapsed };
-                AutomationProperties.SetName(code, axo.T("PipCodePrompt"));
+                code = new TextBox { Style = (Style)studio.Panel.FindResource("GateField"), Height = 42, MaxLength = 6, Visibility = Visibility.Collapsed };
+                AutomationProperties.SetName(code, studio.T("PipCodePrompt"));
                 marks = new ProgressBar { Maximum = 6, Height = 4, Margin = new Thickness(0, 6, 0, 0), Visibility = Visibility.Collapsed };
                 status = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Brushes.PeachPuff, Margin = new Thickness(0, 10, 0, 0), Visibility = Visibility.Collapsed };
-                act = new Button { Content = axo.T("DetachDevice"), Padding = new Thickness(18, 8, 18, 8), Background = buyAccent, IsDefault = true };
-                resend = new Button { Content = axo.T("ProfileResendCode"), Padding = new Thickness(14, 8, 14, 8), Margin = new Thickness(10, 0, 0, 0), Visibility = Visibility.Collapsed };
+                act = new Button { Content = studio.T("DetachDevice"), Padding = new Thickness(18, 8, 18, 8), Background = buyAccent, IsDefault = true };
+                resend = new Button { Content = studio.T("ProfileResendCode"), Padding = new Thickness(14, 8, 14, 8), Margin = new Thickness(10, 0, 0, 0), Visibility = Visibility.Collapsed };
                 var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 14, 0, 0) };
                 row.Children.Add(act);
                 row.Children.Add(resend);
@@ -124,11 +124,11 @@ namespace PeldaRo {
                 // The resend countdown; at zero the button offers a new code.
                 pause.Tick += delegate {
                     if (--wait > 0) {
-                        resend.Content = string.Format(axo.T("ProfileResendCountdown"), wait);
+                        resend.Content = string.Format(studio.T("ProfileResendCountdown"), wait);
                         return;
                     }
                     pause.Stop();
-                    resend.Content = axo.T("ProfileResendCode");
+                    resend.Content = studio.T("ProfileResendCode");
                     refresh();
                 };
                 act.Click += Confirm;

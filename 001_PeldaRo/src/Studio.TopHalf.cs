@@ -117,17 +117,17 @@ namespace PeldaRo {
             }
             try {
                 try {
-                    fm result = new fm();
+                    MarketReply result = new MarketReply();
                     PipCloud cloud = pipAccount;
                     if (pipConfig == null) {
                         result.snapshot = await marketClient.Request(account, 0, method, slot, sku);
                         // A change response may come back without legacyItems. Keep the earlier
-                        // ones, filtered through result.bgy.
+                        // ones, filtered through result.StillOwned.
                         if (method != "GET" && inventory != null
                             && inventory.collection.legacyItems != null
                             && result.snapshot.collection.legacyItems == null) {
                             result.snapshot.collection.legacyItems = inventory.collection.legacyItems
-                                .Where(result.bgy).ToArray();
+                                .Where(result.StillOwned).ToArray();
                         }
                         if (result.snapshot.collection.legacyItems != null) {
                             // GroupBy keeps the first item for each sku, so a catalog entry wins
