@@ -69,11 +69,11 @@ namespace PeldaRo
                     default:
                         return null;
                 }
-                var data = await GetARTAsync(sku, f, "application/zip", bytes, digest, offline);
+                var data = await GetArtAsync(sku, f, "application/zip", bytes, digest, offline);
                 // Only the keeper pack has a rig archive to fall back to, and only while the lease
                 // still owns it after the first read.
                 if (data == null && sku == "winter.snowman.winter-keeper" && LeaseOwns(sku))
-                    data = await GetARTAsync(sku, "rig.zip", "application/zip", 1177627, "f0525936af6dd622d1ddd4d902ee6c9ccaba3e78820c69db947e88c6ad920649", offline);
+                    data = await GetArtAsync(sku, "rig.zip", "application/zip", 1177627, "f0525936af6dd622d1ddd4d902ee6c9ccaba3e78820c69db947e88c6ad920649", offline);
                 // The lease is checked again after the awaited reads, so data read under a lease
                 // that lapsed meanwhile is never returned.
                 return LeaseOwns(sku) ? data : null;
@@ -86,7 +86,7 @@ namespace PeldaRo
                 if (!LeaseOwns(StarSku)) return null;
                 byte[][] files = new byte[2][];
                 for (int i = 0; i < 2; i++) {
-                    try { files[i] = await GetARTAsync(StarSku, i == 0 ? "pointer.png" : "click.png", "image/png", i == 0 ? 35216 : 13985, PipCloud.starDigests[i], offline); }
+                    try { files[i] = await GetArtAsync(StarSku, i == 0 ? "pointer.png" : "click.png", "image/png", i == 0 ? 35216 : 13985, PipCloud.starDigests[i], offline); }
                     catch (HttpRequestException) { } catch (TaskCanceledException) { } catch (IOException) { } catch (UnauthorizedAccessException) { }
                     // The pointer image is required and the click image is optional. Read failures
                     // are swallowed, so files[1] may come back null.

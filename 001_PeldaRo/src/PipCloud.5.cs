@@ -64,7 +64,7 @@ namespace PeldaRo {
             finally { serial.Release(); }
         }
 
-        async Task<Dictionary<string,string>> Hardware() {
+        async Task<Dictionary<string,string>> DeviceProofHeaders() {
             var ch = await Send("devices/challenges", new { purpose = "pip-gift", deviceId = session.Device });
             var pendingChallenge = ch;
             using (var key = DeviceKey(false)) using (var sign = new ECDsaCng(key) { HashAlgorithm = CngAlgorithm.Sha256 }) {
@@ -85,7 +85,7 @@ namespace PeldaRo {
 
         async Task ReplayGift() {
             if (session.ClaimId!=null) {
-                var p=await Hardware();
+                var p=await DeviceProofHeaders();
                 var g = await Send("companions/pip/gifts/daily", new { gameDay = session.ClaimDay, giftId = session.ClaimId }, true, session.ClaimKey, p);
                 Dictionary<string, object> data = g;
                 // The receipt must echo the pending gift id and game day and carry claimedAt;

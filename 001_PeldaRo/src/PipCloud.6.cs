@@ -21,7 +21,7 @@ namespace PeldaRo {
     internal sealed partial class PipCloud {
         async Task Refresh() {
             await LoadCards();
-            Dictionary<string, object> s = await Send("companions/pip/gifts/policy", null, true, null, await Hardware(), null,
+            Dictionary<string, object> s = await Send("companions/pip/gifts/policy", null, true, null, await DeviceProofHeaders(), null,
                 default(CancellationToken), null);
             long n = Timestamp(Field(s, "serverTime"));
             if (session.ClaimId != null) {

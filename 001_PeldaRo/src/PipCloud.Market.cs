@@ -12,8 +12,8 @@ namespace PeldaRo {
                 var cat = forced && cached != null && cached.catalog != null ? null : await Send("catalog", null, true, null, null, null, default(CancellationToken), null).ConfigureAwait(false);
                 var items = cat == null ? cached.catalog : json.ConvertToType<MarketItem[]>(cat["items"]);
                 var prog = cached == null ? null : cached.progress;
-                bool inv = cat != null && cat.TryGetValue("marketRevision", out var mr) && Convert.ToInt32(mr) >= 2;
-                if (inv && method == "GET") { var v = await Send("me/market/visit", new { }, true, Guid.NewGuid().ToString("N"), null, null, default(CancellationToken), null).ConfigureAwait(false); prog = json.ConvertToType<WinterProgress>(v); }
+                bool tracksVisits = cat != null && cat.TryGetValue("marketRevision", out var mr) && Convert.ToInt32(mr) >= 2;
+                if (tracksVisits && method == "GET") { var v = await Send("me/market/visit", new { }, true, Guid.NewGuid().ToString("N"), null, null, default(CancellationToken), null).ConfigureAwait(false); prog = json.ConvertToType<WinterProgress>(v); }
                 Dictionary<string, object> ch;
                 if (method == "GET") { ch = await Send("me/collection", null, true, null, null, null, default(CancellationToken), null).ConfigureAwait(false);
                 } else if (Enumerable.Contains(new[] { "POINTER", "VEHICLE", "BODY", "BASE", "HEAD", "NECK", "FACE" }, slot)) {
@@ -46,11 +46,11 @@ namespace PeldaRo {
                 var cat = await Send("catalog", null, true, null, null, null, default(CancellationToken), null).ConfigureAwait(false);
                 var list = new List<MarketItem>();
                 foreach (var name in new[] { "items", "companions" }) { if (cat.TryGetValue(name, out var part) && part != null) list.AddRange(json.ConvertToType<MarketItem[]>(part)); }
-                var acOffer = list.Where(p => SameCheckoutOffer(selected, p)).ToArray();
+                var matches = list.Where(p => SameCheckoutOffer(selected, p)).ToArray();
                 // The offer is re-read from a fresh catalog and must match exactly one entry
                 // before an order is opened.
-                if (acOffer.Length != 1 || !SameCheckoutOffer(selected, acOffer[0])) throw new InvalidDataException("Offer changed");
-                var order = await Send("orders", OrderBody(acOffer[0].offerId, method), true, key, null, null, default(CancellationToken), null).ConfigureAwait(false);
+                if (matches.Length != 1 || !SameCheckoutOffer(selected, matches[0])) throw new InvalidDataException("Offer changed");
+                var order = await Send("orders", OrderBody(matches[0].offerId, method), true, key, null, null, default(CancellationToken), null).ConfigureAwait(false);
                 var field = Field(order, "checkoutUrl");
                 var sandbox = SandboxOrderUrl(field);
                 return sandbox;
@@ -71,14 +71,14 @@ namespace PeldaRo {
                 // The later of local and estimated server time is used, so a slow local clock
                 // cannot re-report a day already sent.
                 var date = DateTimeOffset.FromUnixTimeSeconds(Math.Max(Utc, EstimatedServer)).UtcDateTime.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
-                var marketStr = DeviceId + "/" + ver + "/" + date;
+                var seenKey = DeviceId + "/" + ver + "/" + date;
                 bool completed = false;
                 // Each marker is saved right after its report succeeds, so a failure on app_seen
                 // does not resend first_launch.
                 if (session.MeasurementFirst != DeviceId) { await ReportObservation("first_launch", ver, stop).ConfigureAwait(false); session.MeasurementFirst = DeviceId; Save(); completed = true; }
                 // The key is device/version/day, so app_seen goes out at most once per day per
                 // version, and again after an upgrade.
-                if (session.MeasurementSeen != marketStr) { await ReportObservation("app_seen", ver, stop).ConfigureAwait(false); session.MeasurementSeen = marketStr; Save(); completed = true; }
+                if (session.MeasurementSeen != seenKey) { await ReportObservation("app_seen", ver, stop).ConfigureAwait(false); session.MeasurementSeen = seenKey; Save(); completed = true; }
                 return completed;
             } finally { serial.Release(); }
         }

@@ -57,8 +57,8 @@ namespace PeldaRo
                     cell.Children.Add(pool);
                 }
                 // the packaged portrait; slide 7 is the closing beat
-                Image char192 = OnbImage(PipPortrait(), 190, 190);
-                cell.Children.Add(char192);
+                Image portrait = OnbImage(PipPortrait(), 190, 190);
+                cell.Children.Add(portrait);
                 if (i == 0)
                 {
                     RotateTransform tilt = new RotateTransform();
@@ -66,8 +66,8 @@ namespace PeldaRo
                     // Pivots at the bottom centre, so the figure sways from its feet. The 2.2s
                     // tilt and the 1.1s bob both auto-reverse, which gives two breaths per tilt
                     // swing.
-                    char192.RenderTransformOrigin = new Point(0.5, 1);
-                    char192.RenderTransform = new TransformGroup { Children = { tilt, breathe } };
+                    portrait.RenderTransformOrigin = new Point(0.5, 1);
+                    portrait.RenderTransform = new TransformGroup { Children = { tilt, breathe } };
                     SineEase ease = new SineEase { EasingMode = EasingMode.EaseInOut };
                     tilt.BeginAnimation(RotateTransform.AngleProperty,
                         new DoubleAnimation(-2.5, 2.5, TimeSpan.FromSeconds(2.2))

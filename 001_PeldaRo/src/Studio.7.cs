@@ -208,7 +208,7 @@ namespace PeldaRo
         TextBlock brand = Find<TextBlock>("Brand");
         Image mark = Find<Image>("BrandEmblem");
         Border bar = Find<Border>("TitleBar");
-        FrameworkElement hello = bar.Child as FrameworkElement;
+        FrameworkElement titleRow = bar.Child as FrameworkElement;
         System.Windows.Shell.WindowChrome chrome = System.Windows.Shell.WindowChrome.GetWindowChrome(Panel);
         // Captured only on the first call, before the light branch overwrites them, so switching
         // back restores the original look.
@@ -225,7 +225,7 @@ namespace PeldaRo
             bar.Background = onbPlate;
             bar.BorderBrush = onbPlateLine;
             bar.Effect = new DropShadowEffect { BlurRadius = 14, ShadowDepth = 2, Direction = 270, Opacity = 0.07, Color = Color.FromRgb(20, 40, 70) };
-            if (hello != null) hello.Margin = new Thickness(26, 0, 16, 0);
+            if (titleRow != null) titleRow.Margin = new Thickness(26, 0, 16, 0);
             if (chrome != null) chrome.CaptionHeight = 50;
             foreach (string n in new[] { "Minimize", "ClosePanel" }) Find<Button>(n).Foreground = onbInk;
         }
@@ -242,7 +242,7 @@ namespace PeldaRo
             bar.Background = barFill;
             bar.BorderBrush = barLine;
             bar.Effect = null;
-            if (hello != null) hello.Margin = new Thickness(16, 0, 8, 0);
+            if (titleRow != null) titleRow.Margin = new Thickness(16, 0, 8, 0);
             if (chrome != null) chrome.CaptionHeight = 34;
             foreach (string n in new[] { "Minimize", "ClosePanel" }) Find<Button>(n).ClearValue(Control.ForegroundProperty);
         }

@@ -1525,7 +1525,7 @@ namespace PeldaRo
 
         // A fast free ball meeting a resting one: the resting ball it hits,
         // with splat set when only the moving ball breaks.
-        Ball Smasher(Ball b, out bool splat)
+        Ball FindSmashTarget(Ball b, out bool splat)
         {
             splat = false;
             if (b.Held || b.Support != null || b.Size != 1 || b.Preview) return null;
@@ -1639,7 +1639,7 @@ namespace PeldaRo
                     continue;
                 }
                 bool splat;
-                var target = Smasher(b, out splat);
+                var target = FindSmashTarget(b, out splat);
                 if (target != null && splat)
                 {
                     target.Wake();

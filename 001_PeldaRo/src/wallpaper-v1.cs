@@ -623,7 +623,7 @@ internal static class Wallpapers
         if (choice != null) choice = new WallpaperChoice { Scene = choice.Normalized().Scene };
         var monitors = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         Dictionary<string, WallpaperChoice> choices = LoadChoices(dir);
-        var werePaths = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var pathsToSet = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var requested = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         WallpaperDelivery delivery = null;
         Exception preferred = null;
@@ -659,9 +659,9 @@ internal static class Wallpapers
                 // Delivery, and with it sign-in, is created only when some display needs a scene,
                 // and at most once.
                 if (delivery == null) delivery = new WallpaperDelivery(dir, access);
-                string werePath = delivery.Prepare(dir, target.Scene, display.Width, display.Height);
-                if (!String.Equals(previous, werePath, StringComparison.OrdinalIgnoreCase))
-                    werePaths[id] = werePath;
+                string preparedPath = delivery.Prepare(dir, target.Scene, display.Width, display.Height);
+                if (!String.Equals(previous, preparedPath, StringComparison.OrdinalIgnoreCase))
+                    pathsToSet[id] = preparedPath;
                 requested.Add(id);
             }
             catch (Exception ex)
@@ -682,7 +682,7 @@ internal static class Wallpapers
         // to let each display show its own file.
         if (choice != null && requested.Count > 0 && api.GetPosition() == 5)
             api.SetPosition(4);
-        foreach (KeyValuePair<string, string> pair in werePaths)
+        foreach (KeyValuePair<string, string> pair in pathsToSet)
         {
             delivery.Check();
             try { api.SetWallpaper(pair.Key, pair.Value); }
