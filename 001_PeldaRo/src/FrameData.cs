@@ -63,7 +63,7 @@ internal sealed class FrameData {
  /// The angle wraps into 0–1 turns and picks one of 24 styles. For example, 7 rad gives 0.114
  /// turns, style 2 and 41.1°.
  /// </summary>
- void Sphere(double x,double y,double r,double angle){var phase=angle/(2*Math.PI);phase-=Math.Floor(phase);Add(10,(int)(phase*24),x-r,y-r,r*2,r*2,phase*360);}
+ void Sphere(double x,double y,double r,double angle){var phase=angle/(2*Math.PI);phase-=Math.Floor(phase);Add(10,(int)(phase*SnowMaterial.Faces),x-r,y-r,r*2,r*2,phase*360);}
  static bool BankCell(Bank bank,int i,out double next){
   // next is the right neighbour's depth, or 0 when that neighbour is closed or absent. A shallow
   // cell beside a deep open one is still drawn, so slopes reach their base.
@@ -133,7 +133,7 @@ internal sealed class FrameData {
   Add(4,4,x,y,radius,radius*0.24,opacity);Add(4,4,x,y,radius*0.24,radius*1.18,opacity);Add(4,2,x,y,radius*0.29,radius*0.29,opacity*0.85);}
  void Tap(Winter w){
   // As rise goes from 0 to 1, a trail star drops 8·scale, shrinks to 45% and fades linearly.
-  for(int i=0;i<w.PointerTrail.Count;i++){var star=w.PointerTrail.At(i);var rise=star.Age/.46;
+  for(int i=0;i<w.PointerTrail.Count;i++){var star=w.PointerTrail.At(i);var rise=star.Age/PointerTrail.Lifetime;
    Sparkle(star.X,star.Y+rise*rise*8*w.DisplayScale,w.DisplayScale*(2.2+star.Variant*0.55)*(1-.55*rise),1-rise);}
   if(w.ClickLeft<=0)return;
   // ClickLeft counts down from 0.34, so progress runs from 0 to 1. At progress 0.5, eased is 0.875
@@ -143,7 +143,7 @@ internal sealed class FrameData {
   var scale=w.DisplayScale;var x=w.ClickPoint.X;var y=w.ClickPoint.Y;
   var eased=1-Math.Pow(1-progress,3);
   var style=w.ClickStyle;
-  if(style==6){
+  if(style==PointerTrail.StarIndex){
    for(int i=0;i<9;i++){var a=i*Math.PI*2/9-0.5+progress*0.35;
     var d=(7+eased*(18+i%3*5))*scale;
     Sparkle(x+Math.Cos(a)*d,y+Math.Sin(a)*d+progress*progress*7*scale,

@@ -11,7 +11,7 @@ const int CellSize=384;
 /// The first 21 slots are fixed artwork; market sprites and private rig images follow, with each
 /// private SKU reserving 12 slots.
 /// </summary>
-internal static readonly BitmapSource[] Art=new BitmapSource[21+MarketRig.Sprites.Count+PrivateRigArt.Skus.Length*12];
+internal static readonly BitmapSource[] Art=new BitmapSource[21+MarketRig.Sprites.Count+PrivateRigArt.Skus.Length*PrivateRigArt.SlotsPerRig];
 internal static readonly BitmapSource[] YetiFrames=new BitmapSource[54];
 internal static readonly BitmapSource[] SnowFaces=SnowMaterial.Bake();
 internal static readonly int[] FlakeDiscSizes={3,4,5,6,8,10,12,16,20,24,32,48,64,96,128};
@@ -46,7 +46,7 @@ var canvas=new DrawingVisual();RenderOptions.SetBitmapScalingMode(canvas,BitmapS
 // Slots 0, 3 and 4 are replaced after cropping. Slot 0 becomes the drawn decorations, slot 3 the
 // outfit sheet and slot 4 the gift image. GuideYeti keeps the slot 3 crop.
 for(int slot=0;slot<6;slot++){BitmapSource img=transparent;if(decorated[slot]!=null){var part=new CroppedBitmap(decorated[slot],crops[slot]);part.Freeze();img=part;}Art[slot]=img;if(slot==0){GuideSnowman=Image("winter-snowman.png");Art[0]=Decorations();}if(slot==3){GuideYeti=img;Art[slot]=SnowmanOutfit.MakeSheet(GuideSnowman);}if(slot==4){Art[4]=Image("winter-gift.png");GuideGift=GiftAnimation.ClosedIcon(Art[4]);}
-c.DrawImage(Art[slot],new Rect(slot%3*384,slot/3*384,384,384));}
+c.DrawImage(Art[slot],new Rect(slot%3*CellSize,slot/3*CellSize,CellSize,CellSize));}
 // Snow faces start at y=768, right below the two rows of 384 cells, in 192 cells six to a row.
 for(int i=0;i<SnowFaces.Length;i++)c.DrawImage(SnowFaces[i],new Rect(i%6*192,768+i/6*192,192,192));
 // The 9x6 grid of 128 frames is 1152x768 and fills y=1536 to 2304. YetiFrames indexes the same

@@ -321,17 +321,17 @@ namespace PeldaRo {
   /// </summary>
   void LoadStarPointer(byte[][] art) {
     var icon = DecodePointer(art[0]); if (icon.PixelWidth != 192 || icon.PixelHeight != 192) return;
-    cursorIcons[6] = icon;
+    cursorIcons[PointerTrail.StarIndex] = icon;
     // The passive image stays usable without the animation atlas.
     starClick = art[1] == null ? null : PointerFrames(DecodePointer(art[1]));
   }
   /// <summary>
   /// Stop the clip if the star owns the poses, so its cached handles are disposed with the icon.
   /// </summary>
-  void ClearStarPointer() { cursorIcons[6] = null; starClick = null; if (poseOwner == 6) StopPointerClip(); }
+  void ClearStarPointer() { cursorIcons[PointerTrail.StarIndex] = null; starClick = null; if (poseOwner == PointerTrail.StarIndex) StopPointerClip(); }
   System.Windows.Media.Imaging.BitmapSource[] PointerClip(int index) {
     // Only these pointers have click clips; PlayPointerClip does nothing for the rest.
-    switch (index) { case 6: return starClick; case 4: return caneClick; case 2: return handClick; case 0: return mittenClick; }
+    switch (index) { case PointerTrail.StarIndex: return starClick; case Preferences.CandyCaneIndex: return caneClick; case 2: return handClick; case 0: return mittenClick; }
     return null;
   }
   void StopPointerClip() {

@@ -10,7 +10,7 @@ public sealed class PipBehavior {
     /// Accepts only 5, 15 or 30 minutes.
     /// </summary>
     internal static bool ValidVisitMinutes(int minutes) {
-        return minutes == 5 || minutes == DefaultVisitMinutes || minutes == MaxVisitMinutes;
+        return minutes == MinVisitMinutes || minutes == DefaultVisitMinutes || minutes == MaxVisitMinutes;
     }
     private const double Fade = .18, GaitSeconds = 4.0 / 3.0;
     private const double GlideStartSeconds = .5, GlideCycleSeconds = 10.0 / 12.0;
@@ -848,7 +848,7 @@ public sealed class PipBehavior {
         int priorFacing=direction,step;
         Cue[] plan=tapClips[pat-1];
         for(step=0;step<plan.Length;step++){ var c=plan[step]; if(age<c.Seconds){ frame.Phase=c.Name; frame.Clip=c.Clip; frame.ClipTime=age; frame.Direction=patFacing; frame.PreviousClip=from; frame.PreviousTime=fromAge; frame.PreviousDirection=priorFacing; frame.Blend=Ease(age/Fade); if(c.Clip=="faceplant")PatPowder(age-.68); return; } age-=c.Seconds; from=c.Clip; fromAge=c.Seconds; priorFacing=patFacing; }
-        frame.Phase="pat-resume"; frame.PreviousClip=from; frame.PreviousTime=fromAge; frame.PreviousDirection=priorFacing; frame.Blend=Ease(age/.18);
+        frame.Phase="pat-resume"; frame.PreviousClip=from; frame.PreviousTime=fromAge; frame.PreviousDirection=priorFacing; frame.Blend=Ease(age/Fade);
     }
     private void PatPowder(double age) {
         if (age < 0 || age > 11.0/20.0) return;

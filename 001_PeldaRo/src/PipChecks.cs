@@ -731,7 +731,7 @@ namespace PeldaRo
             for (int i = 0; i < host.Snow.Depth.Length; i++) host.Snow.Depth[i] = 22;
             PipBehavior p = new PipBehavior(host, 537);
             Check(p.Preview(PipScene.Broom), "uniform bank for path verification");
-            double dt = 1.0 / 60, lastBrush = -1, front = 0, minArc = double.MaxValue, maxArc = double.MinValue;
+            double dt = TestHz, lastBrush = -1, front = 0, minArc = double.MaxValue, maxArc = double.MinValue;
             bool nod = false;
             for (int i = 0; i < 1500 && p.Running; i++)
             {

@@ -114,13 +114,13 @@ namespace PeldaRo
                         if (!response.IsSuccessStatusCode) throw new PipHttpError((int)response.StatusCode, response.StatusCode.ToString());
                         string mime = response.Content.Headers.ContentType == null ? null : response.Content.Headers.ContentType.MediaType;
                         long? length = response.Content.Headers.ContentLength;
-                        // 5242880 is 5 × 1024 × 1024 bytes, the 5 MiB limit. Content-Length may be
+                        // MaxBytes is the 5 MiB limit. Content-Length may be
                         // missing, so this check can pass without a length.
-                        if ((mime != "image/png" && mime != "image/jpeg") || (length != null && length.Value > 5242880L)) throw new InvalidDataException("Image");
+                        if ((mime != "image/png" && mime != "image/jpeg") || (length != null && length.Value > PipSupportImage.MaxBytes)) throw new InvalidDataException("Image");
                         byte[] image = await response.Content.ReadAsByteArrayAsync();
                         // This repeats the size check on the bytes actually received and also
                         // rejects an empty body.
-                        if (image.Length == 0 || image.Length > 5242880) throw new InvalidDataException("Image");
+                        if (image.Length == 0 || image.Length > PipSupportImage.MaxBytes) throw new InvalidDataException("Image");
                         return image;
                     }
                 }

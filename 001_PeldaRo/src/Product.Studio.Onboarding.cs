@@ -435,7 +435,7 @@ namespace PeldaRo
             onboardDots.Children.Clear();
             // Rebuilt on every render. The current step is a 22px pill, and the others are 8px
             // dots.
-            for (int d = 0; d < 7; d++)
+            for (int d = 0; d < OnboardSlides; d++)
             {
                 onboardDots.Children.Add(new Border
                 {

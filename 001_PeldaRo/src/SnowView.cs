@@ -187,7 +187,7 @@ namespace PeldaRo {
                     // 360. Extra 37.5 with Style 2 blends face 3 in at 0.5, and face 23 blends
                     // into face 0.
                     dc.PushOpacity(System.Math.Max(0, System.Math.Min(1, p.Extra / 15.0 - p.Style)));
-                    dc.DrawImage(Gpu.SnowFaces[(p.Style + 1) % 24], r); dc.Pop(); dc.Pop();
+                    dc.DrawImage(Gpu.SnowFaces[(p.Style + 1) % SnowMaterial.Faces], r); dc.Pop(); dc.Pop();
                 }
                 else if (p.Kind == 0 || p.Kind == 4) dc.DrawEllipse(p.Kind == 0 ? inks[p.Style] : faded[p.Style,
                     (int)(31f * p.Extra + 0.5)], null, new Point(p.X, p.Y), p.W, p.H);

@@ -124,13 +124,13 @@ namespace PeldaRo
                 for (int i = 0; i < values.Length; i++) values[i] = cells.Length > i + 1 && cells[i + 1].Length > 0 ? cells[i + 1] : cells[3];
                 labels.Add(cells[0], values);
             }
-            cursorIcons[4] = CandyCane();
+            cursorIcons[Preferences.CandyCaneIndex] = CandyCane();
             string[] publicSkus = { "mitten", null, "snowman-hand", "carrot" };
             for (int i = 0; i < publicSkus.Length; i++)
                 cursorIcons[i] = publicSkus[i] == null ? null : ProductArt("cursor-public-" + publicSkus[i]);
             mittenClick = PointerFrames(ProductArt("cursor-public-mitten-click"));
             handClick = PointerEffects.SnowmanHandClick(cursorIcons[2]);
-            caneClick = PointerEffects.CandyCaneClick(cursorIcons[4]);
+            caneClick = PointerEffects.CandyCaneClick(cursorIcons[Preferences.CandyCaneIndex]);
             var lang = this.Find<ComboBox>("Lang");
             for (int i = 3; i < LangCodes.Length; i++) lang.Items.Add(new ComboBoxItem { Content = LangNames[i] });
             AddLanguageSegments();
@@ -290,7 +290,7 @@ namespace PeldaRo
                     button.ToolTip = name; AutomationProperties.SetName(button, name); }
                 foreach (string key in WindKeys)
                 { RadioButton wind = this.Find<RadioButton>(key); wind.ToolTip = T(key); AutomationProperties.SetName(wind, T(key)); }
-                if (prefs.CursorIndex < 0 || prefs.CursorIndex >= pointerSkus.Length || cursorIcons[prefs.CursorIndex] == null && prefs.CursorIndex != 6) prefs.CursorIndex = 4;
+                if (prefs.CursorIndex < 0 || prefs.CursorIndex >= pointerSkus.Length || cursorIcons[prefs.CursorIndex] == null && prefs.CursorIndex != PointerTrail.StarIndex) prefs.CursorIndex = Preferences.CandyCaneIndex;
                 CursorLabels();
                 if (tray.ContextMenuStrip != null) FillTrayMenu(tray.ContextMenuStrip);
                 Choose(prefs.Scene);

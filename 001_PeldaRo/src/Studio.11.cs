@@ -142,7 +142,7 @@ namespace PeldaRo {
                 }
                 // Adding is disabled at five shots. PickShots enforces the same cap for
                 // multiselects.
-                add.IsEnabled = supportShots.Count < 5;
+                add.IsEnabled = supportShots.Count < SupportMaxShots;
             };
             redrawShots();
             var status = new TextBlock {
@@ -285,7 +285,7 @@ namespace PeldaRo {
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
             };
             var frame = new Border {
-                Width = 128, Height = 84, CornerRadius = new CornerRadius(8), ClipToBounds = true,
+                Width = SupportShotWidth, Height = SupportShotHeight, CornerRadius = new CornerRadius(8), ClipToBounds = true,
                 Background = supportField, BorderBrush = supportFieldLine, BorderThickness = new Thickness(1),
                 Child = missing
             };
@@ -441,7 +441,7 @@ namespace PeldaRo {
             foreach (var chosen in dialog.FileNames) {
                 // The cap is checked before each file. With 3 shots present and 4 chosen, two are
                 // added and then the limit message returns, keeping those two.
-                if (supportShots.Count >= 5) {
+                if (supportShots.Count >= SupportMaxShots) {
                     return T("SupShotsLimit");
                 }
                 try {
@@ -452,8 +452,8 @@ namespace PeldaRo {
                         return T("SupShotTooBig");
                     }
                     var bytes = ShrinkShot(File.ReadAllBytes(chosen));
-                    // After shrinking, the JPEG must be at most 5 MiB (5242880 bytes).
-                    if (bytes.Length > 5242880) {
+                    // After shrinking, the JPEG must be at most 5 MiB (PipSupportImage.MaxBytes).
+                    if (bytes.Length > PipSupportImage.MaxBytes) {
                         return T("SupShotTooBig");
                     }
                     supportShots.Add(new KeyValuePair<string, byte[]>(Path.GetFileName(chosen), bytes));

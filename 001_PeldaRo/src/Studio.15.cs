@@ -194,7 +194,7 @@ namespace PeldaRo {
   static readonly Brush onbChosen=Frozen(Color.FromRgb(234,242,253));
   static readonly Brush onbPlate=FrozenPlate();
   static readonly Brush onbPlateLine=Frozen(Color.FromRgb(226,234,243));
-  static readonly int[] pipVisitChoices={5,15,30,0};
+  static readonly int[] pipVisitChoices={PipBehavior.MinVisitMinutes,PipBehavior.DefaultVisitMinutes,PipBehavior.MaxVisitMinutes,0};
   static readonly string[][] fittingScenes={new[]{"Метла","Снежный ком","Подарок","Гирлянда","Лёд","Снежная горка"},new[]{"Мітла","Снігова куля","Подарунок","Гірлянда","Крига","Снігова гірка"},new[]{"Snow broom","Snow boulder","Gift","Fairy lights","Ice","Snow hill"}};
   static readonly Brush pipSceneOn=new SolidColorBrush(Color.FromRgb(47,116,224));
   internal static readonly string[] LangCodes={"ru","uk","en","de","pl","nl","zh","ja","ko","pt","fr"};

@@ -190,7 +190,7 @@ namespace PeldaRo
                     shots.Children.Add(remove);
                 }
                 // Adding is disabled once five screenshots are attached.
-                add.IsEnabled = owner.supportShots.Count < 5;
+                add.IsEnabled = owner.supportShots.Count < SupportMaxShots;
             }
             public void AddShots(object s, RoutedEventArgs e) { string err = owner.PickShots(); redrawShots(); status.Text = err == null ? "" : err; }
             public async void Send(object s, RoutedEventArgs e)

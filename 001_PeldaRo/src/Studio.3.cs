@@ -39,7 +39,7 @@ namespace PeldaRo
             // afterwards makes a second call, such as from Dispose, do nothing more than stop the
             // clip.
             if (cursorStop == null) return;
-            Native.SystemParametersInfo(0x57, 0, null, 0);
+            Native.SystemParametersInfo(SPI.SETCURSORS, 0, null, 0);
             cursorStop.Set(); cursorStop.Dispose(); cursorStop = null;
         }
         void DisplaysChanged(object sender, EventArgs e)
@@ -185,7 +185,7 @@ namespace PeldaRo
                 previousWindows = windows; nextScan = now + 0.015;
                 // Cursor style 6 with snow off keeps frames running while input was seen in the
                 // last 0.6 s.
-                bool watchStar = cursorStop != null && ActiveCursorIndex == 6 && !prefs.Snow && inputIdle < 0.6;
+                bool watchStar = cursorStop != null && ActiveCursorIndex == PointerTrail.StarIndex && !prefs.Snow && inputIdle < 0.6;
                 bool wanted = overlays.Exists(o => !o.View.Sleeping || o.View.World.HasPointerEffect || watchStar);
                 // Resetting lastTick stops the first frame after a pause from counting the paused
                 // time.
@@ -199,7 +199,7 @@ namespace PeldaRo
         /// <summary>
         /// Between 420 and 1200 seconds.
         /// </summary>
-        double NextVisit() { return 420 + visitRandom.NextDouble() * 780; }
+        double NextVisit() { return YetiMinSeconds + visitRandom.NextDouble() * (YetiMaxSeconds - YetiMinSeconds); }
         Overlay FollowPointer(int x, int y)
         {
             Overlay screen = overlays.Find(overlay => overlay.Area.Contains(x, y));
@@ -314,7 +314,7 @@ namespace PeldaRo
 
             frameOverlays.Clear();
             long stepStart = measuring ? Stopwatch.GetTimestamp() : 0;
-            bool trace = cursorStop != null && ActiveCursorIndex == 6;
+            bool trace = cursorStop != null && ActiveCursorIndex == PointerTrail.StarIndex;
             foreach (Overlay overlay in overlays)
                 if (!overlay.View.Sleeping || overlay.View.World.HasPointerEffect || trace && !prefs.Snow) {
                     frameOverlays.Add(overlay);

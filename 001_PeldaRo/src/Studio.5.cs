@@ -347,7 +347,7 @@ namespace PeldaRo {
         }
 
         bool CanRenderProduct(string sku)
-        { return sku == StarPointer ? cursorIcons[6] != null
+        { return sku == StarPointer ? cursorIcons[PointerTrail.StarIndex] != null
             : WinterShelf.HasRenderer(sku); }
         bool CurrentInventory()
         {

@@ -27,7 +27,7 @@ namespace PeldaRo
     {
         // A transition in progress blocks further moves, so slides never overlap. Valid indexes
         // are 0 to 6.
-        if (onboardLayer == null || onboardMoving || index < 0 || index >= 7 || index == onboardIndex) return;
+        if (onboardLayer == null || onboardMoving || index < 0 || index >= OnboardSlides || index == onboardIndex) return;
         int direction = index > onboardIndex ? 1 : -1;
         // Set before the fade, so the slide rendered on completion uses this index.
         onboardIndex = index;

@@ -67,7 +67,7 @@ namespace PeldaRo
         /// <summary>
         /// The next corner snowman comes after a random 600 to 900 seconds.
         /// </summary>
-        double NextCornerSnowman() { return 600 + visitRandom.NextDouble() * 300; }
+        double NextCornerSnowman() { return Winter.HopMinSeconds + visitRandom.NextDouble() * (Winter.HopMaxSeconds - Winter.HopMinSeconds); }
         void StepCornerSnowman(double dt)
         {
             // A negative countdown means it has not been scheduled yet.
@@ -104,14 +104,14 @@ namespace PeldaRo
         internal static bool EventsAllowed(bool on, bool snow, bool blocked)
         { return on && snow && !blocked; }
         internal static bool SnowmanMayJump(int onScreen, bool fullscreen)
-        { return onScreen < 3 && !fullscreen; }
+        { return onScreen < Winter.HopLimit && !fullscreen; }
         internal static double TrialFirstSnowman(Random r)
         { return 60 + r.NextDouble() * 30; }
 
         /// <summary>
         /// The next prank comes after a random 900 to 1800 seconds.
         /// </summary>
-        double NextPrank() { return 900 + visitRandom.NextDouble() * 900; }
+        double NextPrank() { return Winter.PrankMinSeconds + visitRandom.NextDouble() * (Winter.PrankMaxSeconds - Winter.PrankMinSeconds); }
         void StepYetiPrank(double dt)
         {
             if (untilPrank < 0) untilPrank = NextPrank();
@@ -258,8 +258,8 @@ namespace PeldaRo
                 // is accepted without an icon.
                 if (prefs.CursorIndex < 0 || prefs.CursorIndex >= pointerSkus.Length
                     || (cursorIcons[prefs.CursorIndex] == null
-                        && prefs.CursorIndex != 6))
-                    prefs.CursorIndex = 4;
+                        && prefs.CursorIndex != PointerTrail.StarIndex))
+                    prefs.CursorIndex = Preferences.CandyCaneIndex;
                 marketPointerPending = true;
                 CursorLabels(); BindPipAccount();
                 ReloadMarket();

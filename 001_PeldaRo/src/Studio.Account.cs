@@ -216,11 +216,11 @@ namespace PeldaRo
                 double now=watch.Elapsed.TotalSeconds, dt=Math.Min(0.06,now-last); last=now;
                 // A far off-stage point stands for no pointer.
                 var p=stage.IsMouseOver ? Mouse.GetPosition(stage) : new Point(-1000,-1000);
-                if(style==6) w.PointerTrail.Advance(dt,p,stage.IsMouseOver,w.DisplayScale);
+                if(style==PointerTrail.StarIndex) w.PointerTrail.Advance(dt,p,stage.IsMouseOver,w.DisplayScale);
                 if(style>=0 && w.ClickLeft>0) { w.ClickLeft=Math.Max(0,w.ClickLeft-dt);
                     // k runs from 0 to 1 over the 0.34 s click, so the scale dips to 0.77 at k=0.5
                     // and returns to 1.
-                    if((style==2||style==4) && PointerClip(style)==null) { double k=1-w.ClickLeft/0.34d; pose.ScaleX=pose.ScaleY=1-0.23d*Math.Sin(k*Math.PI); }
+                    if((style==2||style==Preferences.CandyCaneIndex) && PointerClip(style)==null) { double k=1-w.ClickLeft/0.34d; pose.ScaleX=pose.ScaleY=1-0.23d*Math.Sin(k*Math.PI); }
                     var clip=PointerClip(style); if(clip!=null) sprite.Source=w.ClickLeft==0 ? cursorIcons[style] :
                         clip[Math.Min(7,(int)((0.34d-w.ClickLeft)/0.04d))]; }
                 if(product.category=="SNOWPLOW" && now>=nextPass) { plow.Request(null); nextPass=now+7; }

@@ -205,7 +205,7 @@ namespace PeldaRo {
                     // missing. When the item is no longer owned, the loaded art is cleared.
                     if (result.snapshot.collection.items.Contains(StarPointer)
                         && cloud != null
-                        && (cursorIcons[6] == null || starClick == null)) {
+                        && (cursorIcons[PointerTrail.StarIndex] == null || starClick == null)) {
                         byte[][] starArt = await cloud.ReadStarArt(result.snapshot.offline);
                         if (disposed || request != marketRequest
                             || account != prefs.MarketAccount
@@ -214,7 +214,7 @@ namespace PeldaRo {
                             LoadStarPointer(starArt);
                             marketPointerPending = true;
                         }
-                    } else if (!result.snapshot.collection.items.Contains(StarPointer) && cursorIcons[6] != null) {
+                    } else if (!result.snapshot.collection.items.Contains(StarPointer) && cursorIcons[PointerTrail.StarIndex] != null) {
                         ClearStarPointer();
                         marketPointerPending = true;
                     }

@@ -1690,7 +1690,7 @@ namespace PeldaRo
                     if (fall > breakAt || b.Orphaned || b.Doomed)
                     {
                         // Doomed balls were on the window the visitor minimized.
-                        if (b.Doomed) Say(1);
+                        if (b.Doomed) Say(YetiVoice.Break);
                         BreakSnowman(b, support);
                         Balls.RemoveAt(i);
                         continue;
@@ -2023,7 +2023,7 @@ namespace PeldaRo
                             world.BreakSnowman(target, target.Support);
                             world.Balls.Remove(target);
                             // Only the visitor's final throw starts the cheer.
-                            if (ReferenceEquals(t, finalThrow) && VisitorActive) { Celebration = 1; finalThrow = null; Say(1); }
+                            if (ReferenceEquals(t, finalThrow) && VisitorActive) { Celebration = 1; finalThrow = null; Say(YetiVoice.Break); }
                         }
                         else
                         {
@@ -2063,7 +2063,7 @@ namespace PeldaRo
             if (lift && (yetiHeld || !Balls.Any(b => b.Held) && (mouse - new System.Windows.Point(YetiX, YetiY - middle)).Length < YetiHeight * (2.0 / 3.0)))
             {
                 // Held by the torso; letting go restores gravity.
-                if (!yetiHeld) Say(2);
+                if (!yetiHeld) Say(YetiVoice.Ouch);
                 yetiHeld = true;
                 yetiTarget = null;
                 yetiSupport = null;
@@ -2122,7 +2122,7 @@ namespace PeldaRo
                 BreakSnowman(yetiTarget, yetiTarget.Support);
                 Balls.Remove(yetiTarget);
                 yetiTarget = null; Celebration = 1;
-                Say(1);
+                Say(YetiVoice.Break);
                 return;
             }
             throwClock -= dt;
@@ -2351,7 +2351,7 @@ namespace PeldaRo
                 double? next = NextHop(b);
                 if (next == null) { h.HopsLeft = 0; return true; }
                 h.HopsLeft--;
-                Takeoff(b, next.Value, FigureHeight(b) * (HopSmallApexMin + rng.NextDouble() * 0.12));
+                Takeoff(b, next.Value, FigureHeight(b) * (HopSmallApexMin + rng.NextDouble() * (HopSmallApexMax - HopSmallApexMin)));
                 return true;
             }
             double baseY = b.Y + b.Radius; h.Flight += dt; b.Vy += h.Gravity * dt; b.X += b.Vx * dt; b.Y += b.Vy * dt;
@@ -2696,7 +2696,7 @@ namespace PeldaRo
                             if (ReferenceEquals(b.Support, p.Skip) && !b.Held) b.Doomed = true;
                         // A failing minimize still lets the visitor fall.
                         try { if (p.Minimize != null) p.Minimize(); } catch { }
-                        Say(0);
+                        Say(YetiVoice.Joy);
                         Tumble(false);
                     }
                     break;
@@ -2775,7 +2775,7 @@ namespace PeldaRo
             p.Scared = p.Scared || scared;
             ThrowPose = 0;
             p.Squash = 1;
-            if (scared) Say(2);
+            if (scared) Say(YetiVoice.Ouch);
             // While on or below the wall it falls away from the wall; later, it falls against its
             // walking direction.
             double side = p.Stage <= PrankStage.Climb ? (p.Inside ? -1 : 1) : -p.Dir;

@@ -45,9 +45,9 @@ namespace PeldaRo
         {
             // Unset means 30 minutes when PipRare was loaded as true, otherwise 15. The getter
             // always returns a value, so the next save pins it.
-            get { return pipVisitMinutes ?? (PipRare ? 30 : 15); }
+            get { return pipVisitMinutes ?? (PipRare ? PipBehavior.MaxVisitMinutes : PipBehavior.DefaultVisitMinutes); }
             // Values that PipBehavior rejects become 15 rather than being kept.
-            set { pipVisitMinutes = PipBehavior.ValidVisitMinutes(value) ? value : 15; }
+            set { pipVisitMinutes = PipBehavior.ValidVisitMinutes(value) ? value : PipBehavior.DefaultVisitMinutes; }
         }
         internal void SelectPipVisits(int minutes)
         {
@@ -71,7 +71,7 @@ namespace PeldaRo
         public bool Behind;
         public bool SoftWindows = true;
         public double Wind;
-        public int CursorIndex = PeldaRo.Preferences.CandyCaneIndex;
+        public int CursorIndex = CandyCaneIndex;
         public bool SystemCursor;
         public bool TourSeen;
         public string Language = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
@@ -223,7 +223,7 @@ namespace PeldaRo
                     prefs.Density = Math.Max(0.35, Math.Min(2.1, prefs.Density));
                     prefs.Scene = CurrentScene(prefs.Scene);
                     prefs.RestoreGiftOwnership();
-                    if (prefs.CursorIndex < 0 || prefs.CursorIndex > 6) prefs.CursorIndex = PeldaRo.Preferences.CandyCaneIndex;
+                    if (prefs.CursorIndex < 0 || prefs.CursorIndex > 6) prefs.CursorIndex = CandyCaneIndex;
                     // Wind is snapped to -1, 0 or 1, with a dead zone of ±0.33.
                     prefs.Wind = prefs.Wind < -0.33 ? -1 : prefs.Wind > 0.33 ? 1 : 0;
                     return prefs;
