@@ -65,8 +65,7 @@ namespace PeldaRo {
         }
 
         async Task<Dictionary<string,string>> DeviceProofHeaders() {
-            var ch = await Send("devices/challenges", new { purpose = "pip-gift", deviceId = session.Device });
-            var pendingChallenge = ch;
+            var pendingChallenge = await Send("devices/challenges", new { purpose = "pip-gift", deviceId = session.Device });
             using (var key = DeviceKey(false)) using (var sign = new ECDsaCng(key) { HashAlgorithm = CngAlgorithm.Sha256 }) {
                 return new Dictionary<string,string>{
                     {"X-Device-Id", session.Device}, {"X-Challenge-Id", Field(pendingChallenge, "challengeId")},
@@ -76,8 +75,7 @@ namespace PeldaRo {
         }
 
         async Task LoadCards() {
-            var dto = await Send("companions/pip/postcards", null);
-            Dictionary<string, object> data = dto;
+            Dictionary<string, object> data = await Send("companions/pip/postcards", null);
             if (!data.TryGetValue("postcards", out var raw) || !(raw is IEnumerable)) throw new InvalidDataException("Postcards");
             session.Cards = ((IEnumerable)raw).Cast<object>().Select(o=>Field(o as IDictionary<string,object>,"code")).Where(ValidCard).Distinct().OrderBy(x=>x).ToArray();
             Save();
@@ -86,8 +84,7 @@ namespace PeldaRo {
         async Task ReplayGift() {
             if (session.ClaimId!=null) {
                 var p=await DeviceProofHeaders();
-                var g = await Send("companions/pip/gifts/daily", new { gameDay = session.ClaimDay, giftId = session.ClaimId }, true, session.ClaimKey, p);
-                Dictionary<string, object> data = g;
+                Dictionary<string, object> data = await Send("companions/pip/gifts/daily", new { gameDay = session.ClaimDay, giftId = session.ClaimId }, true, session.ClaimKey, p);
                 // The receipt must echo the pending gift id and game day and carry claimedAt;
                 // otherwise the pending claim stays saved for a later replay.
                 if (Field(data,"giftId")!=session.ClaimId || Field(data,"gameDay")!=session.ClaimDay || String.IsNullOrEmpty(Field(data,"claimedAt"))) throw new InvalidDataException("Gift receipt");

@@ -17,13 +17,12 @@ namespace PeldaRo {
                 Dictionary<string, object> ch;
                 if (method == "GET") { ch = await Send("me/collection", null, true, null, null, null, default(CancellationToken), null).ConfigureAwait(false);
                 } else if (Enumerable.Contains(new[] { "POINTER", "VEHICLE", "BODY", "BASE", "HEAD", "NECK", "FACE" }, slot)) {
-                    var res = await Send("me/equipment/" + slot, method == "PUT" ? new { sku = sku, platform = "windows" } : null, true, Guid.NewGuid().ToString("N"), null, method == "PUT" ? HttpMethod.Put : HttpMethod.Delete, default(CancellationToken), null).ConfigureAwait(false); ch = res;
+                    ch = await Send("me/equipment/" + slot, method == "PUT" ? new { sku = sku, platform = "windows" } : null, true, Guid.NewGuid().ToString("N"), null, method == "PUT" ? HttpMethod.Put : HttpMethod.Delete, default(CancellationToken), null).ConfigureAwait(false);
                 } else throw new InvalidDataException("Equipment slot");
                 // A write response missing items or equipped triggers a full collection fetch. A
                 // missing legacyItems only triggers it when there is no cache to carry them from.
                 if (forced && (ch == null || !ch.ContainsKey("items") || !ch.ContainsKey("equipped") || (!ch.ContainsKey("legacyItems") && cached == null))) {
-                    var cl = await Send("me/collection", null, true, null, null, null, default(CancellationToken), null).ConfigureAwait(false);
-                    ch = cl;
+                    ch = await Send("me/collection", null, true, null, null, null, default(CancellationToken), null).ConfigureAwait(false);
                 }
                 var coll = json.ConvertToType<MarketCollection>(ch);
                 // Legacy items missing from a write response are carried over from the cache, kept

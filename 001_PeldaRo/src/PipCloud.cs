@@ -239,8 +239,8 @@ namespace PeldaRo
                         var stateBytes = new byte[32]; using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(stateBytes);
                         var state = Url64(stateBytes);
                         var opened = await PostPublic(cfg, "auth/google/start", new { redirectUri = redirect, pidSupport = false, state }, cancel);
-                        var pending = Field(opened, "pendingId") as string;
-                        var url = Field(opened, "url") as string;
+                        var pending = Field(opened, "pendingId");
+                        var url = Field(opened, "url");
                         if (string.IsNullOrEmpty(pending) || pending.Length > 160 ||
                             !Regex.IsMatch(pending, @"\A[A-Za-z0-9_~-]+\z") ||
                             string.IsNullOrEmpty(url)) throw new InvalidDataException("Malformed sign-in response");
@@ -276,7 +276,7 @@ namespace PeldaRo
                             throw new InvalidDataException("Invalid Google callback");
                         var auth = await PostPublic(cfg, "auth/google/complete",
                             new { pendingId = pending, code = received, state, redirectUri = redirect },
-                            cancel, Field(opened, "bootstrapToken") as string);
+                            cancel, Field(opened, "bootstrapToken"));
                         Field(auth, "session"); Field(auth, "account");
                         return auth;
                     }
@@ -356,22 +356,22 @@ namespace PeldaRo
         internal string AccountEmail { get { return email; } }
         internal async Task<SupportThread[]> SupportThreads()
         {
-            var raw = (Dictionary<string, object>)await Send("support/my-threads", null, true);
+            var raw = await Send("support/my-threads", null, true);
             return json.ConvertToType<SupportThread[]>(raw["threads"]);
         }
 
         internal async Task<SupportMessage[]> SupportMessages(string thread)
         {
-            var raw = (Dictionary<string, object>)await Send("support/my-thread-messages",
+            var raw = await Send("support/my-thread-messages",
                 new { thread }, true);
             return json.ConvertToType<SupportMessage[]>(raw["messages"]);
         }
 
         internal async Task<string> SupportUpload(byte[] image, string contentType)
         {
-            var raw = (Dictionary<string, object>)await Send("support/upload-url",
+            var raw = await Send("support/upload-url",
                 new { contentType, bytes = image.Length }, true);
-            var upload = Field(raw, "uploadUrl") as string;
+            var upload = Field(raw, "uploadUrl");
             var https = new Uri(cfg.supportHome).Scheme == "https";
             if (string.IsNullOrEmpty(upload) ||
                 (string.Equals(new Uri(upload).Host, "127.0.0.1", StringComparison.OrdinalIgnoreCase) &&
@@ -406,24 +406,24 @@ namespace PeldaRo
                 await stream.WriteAsync(image, 0, image.Length);
             try { put.GetResponse().Close(); }
             catch (WebException) { if (!https) throw; }
-            return Field(raw, "imageUrl") as string;
+            return Field(raw, "imageUrl");
         }
 
         internal async Task<string> SupportCreate(string topic, string message,
                                                   string[] attachments, string version)
         {
-            var raw = (Dictionary<string, object>)await Send("support/create-thread",
+            var raw = await Send("support/create-thread",
                 new { topic, message, attachments, appVersion = version }, true);
-            return Field(raw, "thread") as string;
+            return Field(raw, "thread");
         }
 
         internal async Task<byte[]> SupportImage(string id)
         {
             if (!Regex.IsMatch(id ?? "", @"\Apip-im-[0-9a-f]{32}\z"))
                 throw new ArgumentException();
-            var h = (Dictionary<string, object>)await Send("support/image-url",
+            var h = await Send("support/image-url",
                 new { id }, true);
-            var url = Field(h, "url") as string;
+            var url = Field(h, "url");
             var home = new Uri(cfg.supportHome);
             Uri image;
             var e2e = Environment.GetEnvironmentVariable("WALLPIP_SUPPORT_E2E");

@@ -582,8 +582,7 @@ namespace PeldaRo {
         private void InitSystemSections() {
             InitMeasurement();
             foreach (var section in systemSections) {
-                var name = section;
-                Find<Button>("Tab" + section).Click += delegate { SelectSystemSection(name); };
+                Find<Button>("Tab" + section).Click += delegate { SelectSystemSection(section); };
             }
             Find<Button>("SettingsProfile").Click += delegate {
                 Find<Button>("ProfileNav").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

@@ -83,7 +83,7 @@ namespace PeldaRo
         {
             try
             {
-                SupportThread[] threads = await pipAccount.SupportThreads().ConfigureAwait(true);
+                await pipAccount.SupportThreads().ConfigureAwait(true);
                 // A newer support view has replaced this one, so the stale result is dropped.
                 if (revision != supportRevision) return;
                 host.Children.Clear(); RenderSupportThread(host, revision, supportThread);

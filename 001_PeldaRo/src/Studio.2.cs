@@ -357,7 +357,7 @@ namespace PeldaRo
             Find<Button>("RefreshUpdate").Click += delegate { CheckForUpdate(false); };
             // Closing is refused while an update installs.
             Panel.Closing += (_, e) => { if (installing) e.Cancel = true; };
-            Panel.Closed += delegate { ((Action)app.Shutdown)(); };
+            Panel.Closed += delegate { app.Shutdown(); };
             // Infinite timeout with repeat on: every signal of the handle shows the panel. The
             // callback runs on a pool thread, so it hands off to the dispatcher.
             showListener = ThreadPool.RegisterWaitForSingleObject(showPanel, delegate { app.Dispatcher.BeginInvoke(new Action(Show)); }, null, -1, false);

@@ -618,7 +618,7 @@ namespace PeldaRo
         private readonly System.Windows.Threading.Dispatcher ui = System.Windows.Threading.Dispatcher.CurrentDispatcher;
         private readonly Stopwatch elapsed = new Stopwatch();
         public event EventHandler Tick;
-        internal bool IsEnabled { get { return !(timer == null); } }
+        internal bool IsEnabled { get { return timer != null; } }
 
         internal void Start()
         {

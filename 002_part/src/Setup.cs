@@ -59,7 +59,7 @@ internal static class Setup
 
     private static string StartMenu
     {
-        get { return sandbox == null ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs)) : Path.Combine(sandbox, "StartMenu"); }
+        get { return sandbox == null ? Environment.GetFolderPath(Environment.SpecialFolder.Programs) : Path.Combine(sandbox, "StartMenu"); }
     }
 
     // Anonymous install/uninstall counters. Once per user (a marker under
