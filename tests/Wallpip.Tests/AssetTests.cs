@@ -13,7 +13,7 @@ public class AssetTests
 
     static string Text(string name) { using (var reader = new StreamReader(Asset(name))) return reader.ReadToEnd(); }
 
-    static readonly string Code = string.Concat(Directory.GetFiles(Path.Combine(SetupTests.Here, "../../../../../001_PeldaRo/src"), "*.cs").Select(File.ReadAllText));
+    static readonly string Code = string.Concat(Directory.GetFiles(Path.Combine(SetupTests.Here, "../../../../../PeldaRo/src"), "*.cs").Select(File.ReadAllText));
 
     // Element types by x:Name; FrameworkElement stands for any of them.
     static Dictionary<string, string> Named(string view)
