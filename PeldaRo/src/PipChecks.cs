@@ -689,7 +689,7 @@ namespace PeldaRo
             }
 
             {
-                // A tiny uniform-depth ledge is no longer hard-rejected. Ice may
+                // A tiny uniform-depth ledge is not hard-rejected. Ice may
                 // use it only as a slip-and-slide vignette whose support is just
                 // a millimeter above the adjacent snow (local contact is still the
                 // real floor plus the fixed two-pixel body offset).

@@ -432,13 +432,13 @@ namespace PeldaRo
             var visual = new DrawingVisual ();
             using (DrawingContext dc = visual.RenderOpen ())
             {
-                var hall = new RadialGradientBrush { GradientOrigin = new Point (0.5, 0.35),
+                var groundGlow = new RadialGradientBrush { GradientOrigin = new Point (0.5, 0.35),
                     Center = new Point (0.5, 0.5), RadiusX = 0.5, RadiusY = 0.5 };
-                hall.GradientStops.Add (new GradientStop (Color.FromArgb (255, 255, 255, 255), 0));
-                hall.GradientStops.Add (new GradientStop (Color.FromArgb (235, 226, 236, 248), 0.55));
-                hall.GradientStops.Add (new GradientStop (Color.FromArgb (0, 190, 208, 232), 1));
-                hall.Freeze ();
-                dc.DrawEllipse (hall, null, new Point (500, 558), 390, 52);
+                groundGlow.GradientStops.Add (new GradientStop (Color.FromArgb (255, 255, 255, 255), 0));
+                groundGlow.GradientStops.Add (new GradientStop (Color.FromArgb (235, 226, 236, 248), 0.55));
+                groundGlow.GradientStops.Add (new GradientStop (Color.FromArgb (0, 190, 208, 232), 1));
+                groundGlow.Freeze ();
+                dc.DrawEllipse (groundGlow, null, new Point (500, 558), 390, 52);
 
                 foreach (var d in new[] { new { Sku = Base, R = 70.0, X = 310.0, Y = 534.0 },
                     new { Sku = Maestro, R = 70.0, X = 690.0, Y = 534.0 },

@@ -163,8 +163,8 @@ namespace PeldaRo
                     comfort.Update(now, inputIdle);
                     bool coverHere = prefs.HideSnowFullscreen && Comfort.CoveredDisplay(overlay.WorkArea, windows);
                     overlay.SetCovered(coverHere);
-                    bool want = !snowOn || coverHere;
-                    bool waking = overlay.View.Sleeping && !want;
+                    bool shouldSleep = !snowOn || coverHere;
+                    bool waking = overlay.View.Sleeping && !shouldSleep;
                     // A screen that is about to sleep under a full-screen window loses its click
                     // effect and trail. A toy held there is dropped at the current cursor position
                     // so it is not left grabbed.
@@ -177,10 +177,10 @@ namespace PeldaRo
                             pressedOn = null;
                         }
                     }
-                    if (want != overlay.View.Sleeping) { overlay.View.Sleeping = want; overlay.View.Present(); }
+                    if (shouldSleep != overlay.View.Sleeping) { overlay.View.Sleeping = shouldSleep; overlay.View.Present(); }
                     // Sleeping worlds skip edge updates, so a world that is waking gets the
                     // current list even if nothing changed.
-                    if (!want && (changed || waking)) overlay.View.World.SetEdges(windows);
+                    if (!shouldSleep && (changed || waking)) overlay.View.World.SetEdges(windows);
                 }
                 previousWindows = windows; nextScan = now + 0.015;
                 // Cursor style 6 with snow off keeps frames running while input was seen in the
