@@ -662,7 +662,7 @@ internal sealed class FrameData {
  Add(8,0,left,top,clip.Width*scale,Math.Max(0,bankTop-top));
  // A flipped frame is encoded as -1-frame, so flipped frame 0 becomes -1 and stays distinct from
  // unflipped frame 0.
- Add(16,design,left,top,clip.Width*scale,clip.Height*scale,flip?-1-frame:frame);Add(9,0,0,0,0,0);
+ Add(PrimitiveKind.Garage,design,left,top,clip.Width*scale,clip.Height*scale,flip?-1-frame:frame);Add(9,0,0,0,0,0);
  BankForeground(lane,left,left+clip.Width*scale,top+clip.TireY*scale-w.PlowWidth*0.12);
  Func<double,double> clipX=clipOriginal=>left+(flip?clip.Width-clipOriginal:clipOriginal)*scale;
  // Design 0 uses the fixed beacon point. Other designs look theirs up by Sku, and a null result

@@ -150,7 +150,7 @@ namespace PeldaRo {
                 else if (p.Kind == 15) openOpacity = p.Extra;
                 else if (p.Kind == 17) dc.DrawImage(frame.Figures[p.Style].Image(),
                     new Rect(p.X, p.Y, p.W, p.H));
-                else if (p.Kind == 16) {
+                else if (p.Kind == PrimitiveKind.Garage) {
                     PlowClip clip = PlowClip.Get(p.Style);
                     if (clip != null) {
                         // A negative direction marks a mirrored cell: -1 draws cell 0 and -3 draws
