@@ -99,7 +99,7 @@ for(int i=0;i<n;i++) if(data[i].Kind==PrimitiveKind.Garage){var clip=PlowClip.Ge
 if(!ReferenceEquals(activeVehicleSheet,sheet)){
     byte[] vehicle=null;
     if(sheet!=null){vehicle=new byte[sheet.PixelWidth*sheet.PixelHeight*4];sheet.CopyPixels(vehicle,sheet.PixelWidth*4,0);}
-    int code=set_plow_sheet(handle,vehicle,sheet==null?0:sheet.PixelWidth/4,sheet==null?0:sheet.PixelHeight/4);
+    int code=set_plow_sheet(handle,vehicle,sheet==null?0:sheet.PixelWidth,sheet==null?0:sheet.PixelHeight);
     if(code<0){Status="Vehicle texture 0x"+code.ToString("X8");Dispose();return false;}
     activeVehicleSheet=sheet;
 }
