@@ -107,14 +107,14 @@ namespace PeldaRo {
                 // Only an https address is handed to the shell.
                 if (signInUrl == null || !signInUrl.StartsWith("https://", StringComparison.Ordinal)) throw new InvalidDataException("Sign-in address");
                 ProcessStartInfo shell = new ProcessStartInfo(signInUrl); shell.UseShellExecute = true; Process.Start(shell);
-                string authCode = await WaitForCode(listener, cancel);
+                string authCode = (await WaitForCode(listener, cancel)).code;
                 return await PostPublic(cfg, "auth/google/exchange", new { code = authCode, verifier = verifierText }, cancel, null);
             } finally {
                 listener.Stop();
             }
         }
-        static async Task<string> WaitForCode(TcpListener listener, CancellationToken cancel) {
-            TaskCompletionSource<string> result = new TaskCompletionSource<string>();
+        static async Task<(string code, string state)> WaitForCode(TcpListener listener, CancellationToken cancel) {
+            TaskCompletionSource<(string code, string state)> result = new TaskCompletionSource<(string code, string state)>();
             Task timeout = Task.Delay(TimeSpan.FromMinutes(5));
             using (cancel.Register(() => result.TrySetCanceled())) {
                 async Task accept() {

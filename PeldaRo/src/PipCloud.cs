@@ -232,7 +232,7 @@ namespace PeldaRo
                     TcpListener listener = null;
                     try
                     {
-                        listener = new TcpListener(IPAddress.IPv6Loopback, 53338);
+                        listener = new TcpListener(host == "[::1]" ? IPAddress.IPv6Loopback : IPAddress.Loopback.MapToIPv6(), 53338);
                         listener.Server.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
                         listener.Start();
                         var redirect = "http://" + host + ":53338/wallpip-google";
@@ -266,13 +266,14 @@ namespace PeldaRo
                                          item => keys.Contains(item)))
                             throw new InvalidDataException("Unsigned sign-in bootstrap");
                         Process.Start(url);
-                        var received = await WaitForCode(listener, cancel);
+                        var (received, returnedState) = await WaitForCode(listener, cancel);
                         byte[] callbackState;
                         if (string.IsNullOrEmpty(received) ||
                             received.Length > 512 || received.IndexOf(' ') >= 0 ||
                             received.IndexOf((char)0) >= 0 ||
                             !Regex.IsMatch(received, @"\A[A-Za-z0-9._~-]+\z") ||
-                            !Base64Url(state, out callbackState) || callbackState.Length != 32)
+                            !Base64Url(returnedState, out callbackState) || callbackState.Length != 32 ||
+                            !callbackState.SequenceEqual(stateBytes))
                             throw new InvalidDataException("Invalid Google callback");
                         var auth = await PostPublic(cfg, "auth/google/complete",
                             new { pendingId = pending, code = received, state, redirectUri = redirect },
@@ -285,7 +286,7 @@ namespace PeldaRo
                 throw new InvalidOperationException("Wallpip sign-in is already waiting");
             });
         }
-        private static void Serve(TcpClient client, TaskCompletionSource<string> result)
+        private static void Serve(TcpClient client, TaskCompletionSource<(string code, string state)> result)
         {
             using (client)
             {
@@ -299,17 +300,19 @@ namespace PeldaRo
                     if (request != null) Answer(stream, 404, "");
                     return;
                 }
-                string code = null;
+                string code = null, state = null;
                 if (target.Contains("?"))
                     foreach (var pair in target.Substring(target.IndexOf('?') + 1).Split('&'))
                     {
                         var equals = pair.IndexOf('=');
                         if (equals > 0 && pair.Substring(0, equals) == "code")
                             code = Uri.UnescapeDataString(pair.Substring(equals + 1).Replace('+', ' '));
+                        else if (equals > 0 && pair.Substring(0, equals) == "state")
+                            state = Uri.UnescapeDataString(pair.Substring(equals + 1).Replace('+', ' '));
                     }
                 bool ok = !string.IsNullOrEmpty(code);
                 Answer(stream, 200, Page(ok));
-                if (ok) result.TrySetResult(code);
+                if (ok) result.TrySetResult((code, state));
                 else result.TrySetException(new OperationCanceledException("Google sign-in was cancelled"));
             }
         }
